@@ -23,7 +23,7 @@ namespace RadialHub
         /// Plugin GUID looked up in BepInEx's Chainloader.PluginInfos to find the loaded ExtraSlots
         /// plugin instance.
         /// </summary>
-        public const string ExtraSlotsMod = "modauthor.ExtraSlots";
+        public const string ExtraSlotsMod = "shudnal.ExtraSlots";
 
         // Icon key for a hotbar slot ("hotbar:1".."hotbar:8"). The trailing
         // number is the 1-based slot.

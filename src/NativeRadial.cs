@@ -459,12 +459,11 @@ namespace RadialHub
                 // has none.
                 switch (Mode())
                 {
-                    case CloseMode.HoldOpen:
+                    case CloseMode.Toggle:
                         // When release-to-use is on, the same condition triggers GetReleaseToUse
                         // instead. Exactly one of the two delegates answers a release after the
                         // hold delay.
                         return !ReleaseToUseEnabled() && HeldLongEnough() && OpenKeyUtil.IsUp(wheel);
-                    case CloseMode.MouseRelease:
                     default:
                         var sel = Traverse.Create(radial).Property("Selected").GetValue<UnityEngine.Object>();
                         // closes once the open key is released with nothing highlighted
@@ -477,9 +476,8 @@ namespace RadialHub
                 if (Time.frameCount <= openFrame) return false;
                 switch (Mode())
                 {
-                    case CloseMode.HoldOpen:
+                    case CloseMode.Toggle:
                         return ReleaseToUseEnabled() && HeldLongEnough() && OpenKeyUtil.IsUp(wheel);
-                    case CloseMode.MouseRelease:
                     default:
                         // Releasing the open key over a highlighted tile uses that tile. Releasing
                         // over nothing lets GetClose close the wheel instead.

@@ -179,6 +179,22 @@ namespace RadialHub
         // Whether the editor is shown.
         public static bool IsOpen { get; private set; }
 
+        /// <summary>
+        /// Whether the pointer is over one of the editor's windows, as UpdateUiBlock found it this
+        /// frame. Stored, because it is read from input callbacks where no IMGUI state exists.
+        /// </summary>
+        public static bool MouseOverWindow { get; private set; }
+
+        /// <summary>
+        /// While the editor is open every key but Escape is kept from the game and the other mods,
+        /// as KeyGate.FilterButton does for the game's buttons: typing in the editor must not act in
+        /// the game. The editor itself reads keys from IMGUI events, not through Input.
+        /// </summary>
+        public static bool BlocksKeys(KeyCode key)
+        {
+            return IsOpen && key != KeyCode.Escape;
+        }
+
         // Shows a message in the editor's status line.
         public static void Notify(string message)
         {
@@ -268,6 +284,7 @@ namespace RadialHub
         void Close()
         {
             IsOpen = false;
+            MouseOverWindow = false;
             focus = TextTarget.None;
             pickerOpen = false;
             linkOpen = false;
@@ -295,7 +312,7 @@ namespace RadialHub
         // still held, no mouse buttons reach the game.
         void UpdateUiBlock()
         {
-            if (!IsOpen) { GameUiBlocker.Set(false); return; }
+            if (!IsOpen) { MouseOverWindow = false; GameUiBlocker.Set(false); return; }
             float s = UiScale();
             Vector3 m = Input.mousePosition;
             // Input.mousePosition counts from the bottom left in screen pixels, and the windows
@@ -303,6 +320,7 @@ namespace RadialHub
             // divided by the scale before it is tested against the window rects.
             Vector2 pos = new Vector2(m.x / s, (Screen.height - m.y) / s);
             bool over = windowRect.Contains(pos) || (pickerOpen && pickerRect.Contains(pos)) || (linkOpen && linkRect.Contains(pos));
+            MouseOverWindow = over;
             // A press that started while blocked stays blocked until it is released, even if the
             // cursor leaves the windows. A drag out of the editor therefore never hands a held
             // button to the game half way.
@@ -590,6 +608,7 @@ namespace RadialHub
             Wheel copy = new Wheel { name = w.name, isMain = w.isMain };
             copy.icon = w.icon ?? "";
             copy.groupStyle = w.groupStyle;
+            copy.showLastUsed = w.showLastUsed;
             copy.closeMode = w.closeMode;
             copy.order = w.order;
             copy.path = w.path;

@@ -128,6 +128,13 @@ namespace RadialHub
         }
     }
 
+    /// <summary>The Appearance/Preset setting: which set of scale values ApplyAppearancePreset writes.</summary>
+    public enum AppearancePreset
+    {
+        RadialHub,
+        Default
+    }
+
     [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {

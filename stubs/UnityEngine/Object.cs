@@ -100,8 +100,12 @@ namespace UnityEngine
         {
             var copy = (Object)MemberwiseClone();
             copy.Register();
+            copy.OnCloned();
             return copy;
         }
+
+        /// <summary>Lets a copied asset give itself its own copies of the parts it must not share (GUISkin's styles).</summary>
+        internal virtual void OnCloned() { }
 
         void Register()
         {
@@ -282,7 +286,8 @@ namespace UnityEngine
             if (destroyed) return;
             if (this is MonoBehaviour mb) mb.RunDestroy();
             base.DestroyNow();
-            if (gameObject != null && !(this is Transform)) gameObject.components.Remove(this);
+            // By reference: == treats every destroyed object as equal, and the Transform is destroyed first.
+            if (gameObject != null && !(this is Transform)) gameObject.components.RemoveAll(c => ReferenceEquals(c, this));
         }
     }
 
@@ -377,7 +382,7 @@ namespace UnityEngine
         {
             if (parentValue == p) return;
             bool before = gameObject != null && gameObject.activeInHierarchy;
-            parentValue?.children.Remove(this);
+            parentValue?.children.RemoveAll(c => ReferenceEquals(c, this));
             parentValue = p;
             p?.children.Add(this);
             if (gameObject != null && !gameObject.destroyed && before != gameObject.activeInHierarchy) NotifyActive(!before);

@@ -1,0 +1,49 @@
+// Stand-in for any other mod with a hotkey: one KeyboardShortcut setting, read every frame both through
+// Unity's legacy Input and through the Input System, printing a line for each way that sees it.
+using System;
+using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace OtherMod
+{
+    [BepInPlugin("example.othermod", "OtherMod", "1.0.0")]
+    public class OtherModPlugin : BaseUnityPlugin
+    {
+        ConfigEntry<KeyboardShortcut> toggle;
+
+        void Awake()
+        {
+            toggle = Config.Bind("Hotkeys", "Toggle", new KeyboardShortcut(KeyCode.Alpha1, KeyCode.LeftAlt), "Toggles the mod.");
+        }
+
+        void Update()
+        {
+            KeyboardShortcut shortcut = toggle.Value;
+            if (shortcut.IsDown()) System.Console.WriteLine("[OtherMod] Toggle (Input)");
+            if (DownInInputSystem(shortcut)) System.Console.WriteLine("[OtherMod] Toggle (Input System)");
+        }
+
+        /// <summary>The same test as KeyboardShortcut.IsDown, read from Keyboard.current instead.</summary>
+        static bool DownInInputSystem(KeyboardShortcut shortcut)
+        {
+            Keyboard keyboard = Keyboard.current;
+            Key main = ToKey(shortcut.MainKey);
+            if (keyboard == null || main == Key.None || !keyboard[main].wasPressedThisFrame) return false;
+            return shortcut.Modifiers.All(k => ToKey(k) is Key m && m != Key.None && keyboard[m].isPressed);
+        }
+
+        /// <summary>The Input System key of a KeyCode, found by name; Key.None for keys it has no name for.</summary>
+        static Key ToKey(KeyCode code)
+        {
+            string name = code.ToString();
+            if (name.StartsWith("Alpha")) name = "Digit" + name.Substring(5);
+            else if (name.StartsWith("Keypad")) name = "Numpad" + name.Substring(6);
+            else if (name == "Return") name = "Enter";
+            name = name.Replace("Control", "Ctrl");
+            return Enum.TryParse(name, false, out Key key) ? key : Key.None;
+        }
+    }
+}
