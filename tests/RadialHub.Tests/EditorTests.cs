@@ -1,0 +1,77 @@
+using System.Text.RegularExpressions;
+
+namespace RadialHub.Tests;
+
+/// <summary>The in-game editor (RadialEditor) driven through the example with typed input: the window is
+/// 1316 x 760 at (302, 160), the middle list's rows are 35 px apart from y 298, the form's name box is at
+/// (1366, 271) and its keys box at (1236, 471).</summary>
+public class EditorTests
+{
+    const string Fixture = "{\"entries\":[{\"label\":\"A\",\"keys\":\"X\"},{\"label\":\"B\",\"keys\":\"Y\"},{\"label\":\"C\",\"keys\":\"Z\"}," +
+        "{\"label\":\"Tools\",\"children\":[{\"label\":\"T1\",\"keys\":\"T\"}]},{\"label\":\"D\",\"keys\":\"V\"},{\"label\":\"E\",\"keys\":\"U\"}]}";
+
+    static Game Editor(string settings = "", string entries = null)
+    {
+        var game = new Game().Settings("[General]\nEditorKey = F9\n" + settings);
+        return entries == null ? game : game.File("RadialHub/entries.json", entries);
+    }
+
+    static string[] Screens(string log) => log.Split("=== screen");
+
+    /// <summary>The lines of the middle list (entries or wheels), top down.</summary>
+    static string Rows(string screen) =>
+        string.Join(",", Regex.Matches(screen, "Draw \"([^\"]*)\" \\((669|697), ").Select(m => (m.Groups[2].Value == "697" ? ">" : "") + m.Groups[1].Value));
+
+    /// <summary>Presses at one point, moves in two steps and lets go: commands on separate lines.</summary>
+    static string Drag(int x, int fromY, int toY, int toX = -1) =>
+        "move " + x + " " + fromY + "\npress\nmove " + x + " " + (fromY + toY) / 2 + "\nmove " + (toX < 0 ? x : toX) + " " + toY + "\nunpress";
+
+    [Fact]
+    public void OpensFromTheEditTileAndEditorKeyCloseAsksAgainWhenUnsavedSaveAndCloseWrites()
+    {
+        using Game game = Editor();
+        string[] s = Screens(game.Run(
+            "tap F", "move 960 300", "click", "wait 1", "print",
+            "clicktext + Add shortcut", "clicktext Close", "print", "clicktext Discard changes?", "print",
+            "tap F9", "clicktext Close", "print",
+            "tap F9", "clicktext + Add group", "clicktext Save and close", "print"));
+        Assert.Contains("Label \"RadialHub editor\"", s[1]);
+        Assert.Contains("Label \"Entries of 'Main'", s[1]);
+        Assert.Contains("Button \"Discard changes?\"", s[2]);
+        Assert.Contains("Click again to discard them", s[2]);
+        Assert.DoesNotContain("RadialHub editor", s[3]);
+        Assert.DoesNotContain("RadialHub editor", s[4]);
+        Assert.DoesNotContain("RadialHub editor", s[5]);
+        Assert.Contains("\"New group\"", game.Read("RadialHub/entries.json"));
+        Assert.DoesNotContain("New shortcut", game.Read("RadialHub/entries.json"));
+    }
+
+    [Fact]
+    public void WheelsTabAddsNamesKeysStylesIconsReordersDeletesAndSearches()
+    {
+        using Game game = Editor();
+        string[] s = Screens(game.Run(
+            "tap F9", "clicktext Wheels", "clicktext + Add wheel",
+            "click 1366 271", "tap LeftControl+A", "type Build", "click 1236 471", "type F", "print",
+            "clicktext Record keys", "hold LeftAlt", "tap G", "release LeftAlt",
+            "clicktext Choose icon...", "clicktext Game item icons", "click 576 331",
+            "clicktext Group style", "clicktext Toggle",
+            "clicktext + Add wheel", Drag(800, 385, 335),
+            "clicktext + Add wheel", "click 1050 419", "print", "click 1050 419", "print",
+            "click 860 273", "type bui", "print", "clicktext Save"));
+        Assert.Contains("Label \"The wheel 'Main' uses the same key.\"", s[1]);
+        Assert.Equal("Main   (F),New wheel   (no key),Build   (LeftAlt + G),New wheel (2)   (no key)", Rows(s[2]));
+        Assert.Contains("Button \"?\" (1036, 403", s[2]);
+        Assert.DoesNotContain("Button \"x\" (1036, 298", s[2]);
+        Assert.Equal("Main   (F),New wheel   (no key),Build   (LeftAlt + G)", Rows(s[3]));
+        Assert.Equal("Build   (LeftAlt + G)", Rows(s[4]));
+        string build = game.Read("RadialHub/Build.json");
+        Assert.Contains("\"openKey\": \"LeftAlt + G\"", build);
+        Assert.Contains("\"icon\": \"game:", build);
+        Assert.Contains("\"groupStyle\": true", build);
+        Assert.Contains("\"closeMode\": 0", build);
+        Assert.Contains("\"order\": 2", build);
+        Assert.Contains("\"order\": 1", game.Read("RadialHub/New wheel.json"));
+        Assert.False(File.Exists(Path.Combine(game.HubDir, "New wheel (2).json")));
+    }
+}
