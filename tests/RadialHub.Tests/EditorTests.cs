@@ -74,4 +74,41 @@ public class EditorTests
         Assert.Contains("\"order\": 1", game.Read("RadialHub/New wheel.json"));
         Assert.False(File.Exists(Path.Combine(game.HubDir, "New wheel (2).json")));
     }
+
+    [Fact]
+    public void EntriesAreAddedWhereTheHeadingSaysEditedSelectedMovedDeletedDraggedAndSearched()
+    {
+        using Game game = Editor(entries: Fixture);
+        string[] s = Screens(game.Run(
+            "tap F9", "click 800 314", "clicktext + Add group", "print",
+            "clicktext + Add shortcut", "click 1366 271", "tap LeftControl+A", "type Jump", "click 1236 471", "type Nope + 1", "print",
+            "tap LeftControl+A", "type Space", "clicktext While closing",
+            "clicktext Choose icon...", "clicktext Game item icons", "click 576 331", "clicktext Save"));
+        Assert.Contains("new ones go inside 'New group'", s[1]);
+        Assert.Equal("A,[+]  New group   (0),B,C,[+]  Tools   (1),D,E", Rows(s[1]));
+        Assert.Contains("new ones go right after 'Jump'", s[2]);
+        Assert.StartsWith("A,[-]  New group   (1),>Jump,B,", Rows(s[2]));
+        Assert.Contains("Label \"These keys will not work yet: unknown key 'Nope'\"", s[2]);
+        Assert.Matches("\"label\": \"Jump\",\\s*\"icon\": \"game:\\w+\",\\s*\"keys\": \"Space\",\\s*\"early\": true", game.Read("RadialHub/entries.json"));
+
+        // Ctrl-click A and C into Tools; Shift-click D to E and delete them; Tools with 3 lines needs two clicks.
+        using Game second = Editor(entries: Fixture);
+        s = Screens(second.Run(
+            "tap F9", "click 860 273", "type t", "print", "tap LeftControl+A", "tap Backspace",
+            "click 800 314", "hold LeftControl", "click 800 384", "release LeftControl",
+            "clicktext Move selected to another group...", "clicktext Tools", "print",
+            "click 800 489", "hold LeftShift", "click 800 524", "release LeftShift", "print",
+            "clicktext Delete selected", "clicktext Click again to delete", "click 1050 349", "print", "click 1050 349", "print"));
+        Assert.Equal("[-]  Tools   (1),>T1", Rows(s[1]));
+        Assert.Equal("B,[-]  Tools   (3),>T1,>A,>C,D,E", Rows(s[2]));
+        Assert.Contains("2 LINES SELECTED", s[3]);
+        Assert.Equal("B,[-]  Tools   (3),>T1,>A,>C", Rows(s[4]));
+        Assert.Contains("Click again to delete the group 'Tools' and its 3 entries.", s[4]);
+        Assert.Equal("B", Rows(s[5]));
+
+        // Drops: E before A, D inside Tools, A after C, then T1 onto the empty area (top level, last).
+        using Game third = Editor(entries: Fixture);
+        s = Screens(third.Run("tap F9", Drag(800, 490, 302), Drag(800, 490, 455), Drag(800, 350, 430), Drag(800, 490, 700), "print"));
+        Assert.Equal("E,B,C,A,[-]  Tools   (1),>D,T1", Rows(s[1]));
+    }
 }
