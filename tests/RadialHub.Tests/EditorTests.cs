@@ -111,4 +111,41 @@ public class EditorTests
         s = Screens(third.Run("tap F9", Drag(800, 490, 302), Drag(800, 490, 455), Drag(800, 350, 430), Drag(800, 490, 700), "print"));
         Assert.Equal("E,B,C,A,[-]  Tools   (1),>D,T1", Rows(s[1]));
     }
+
+    /// <summary>The presets list's top-level lines, top down.</summary>
+    static string PresetRows(string screen) =>
+        string.Join(",", Regex.Matches(screen, "Draw \"([^\"]*)\" \\(353, ").Select(m => m.Groups[1].Value));
+
+    [Fact]
+    public void PresetsAreFilteredCreatedNamedSavedRenamedDeletedAndDraggedBothWays()
+    {
+        using Game game = Editor(entries: Fixture);
+        string presets = Path.Combine(game.HubDir, "presets");
+        string[] s = Screens(game.Run(
+            "tap F9", "click 450 384", "print",
+            "clicktext + New preset", "click 1366 271", "tap LeftControl+A", "type Mine", "clicktext Unsaved", "print", "clicktext All",
+            "clicktext Pick installed mod...", "clicktext OtherMod  (example.othermod)", "clicktext Save presets (1)", "print",
+            "wait 0.5", "click 1366 271", "type 2", "clicktext Save presets (1)"));
+        Assert.Equal(new[] { "Mine2.json" }, Directory.GetFiles(presets).Select(Path.GetFileName));
+        Assert.Contains("\"example.othermod\"", game.Read("RadialHub/presets/Mine2.json"));
+        s = s.Concat(Screens(game.Run("tap F9", "clicktext Active mods", "print",
+            "click 556 349", "click 556 349", "print", "clicktext All", "click 460 273", "type emo", "print")).Skip(1)).ToArray();
+        Assert.Contains("PRESET   (built-in preset: read-only)", s[1]);
+        Assert.Contains("Draw \"Hotbar\" (1128, 256, 4000, 30) win=5392545 disabled", s[1]);
+        Assert.Equal("[+]  Emotes   (23),[+]  ExtraSlots   (9),[-]  Hotbar   (8)", PresetRows(s[1]));
+        Assert.Equal("* [+]  Mine   (0)", PresetRows(s[2]));
+        Assert.Contains("Saved 1 preset(s)", s[3]);
+        Assert.Equal("[+]  ExtraSlots   (9),[+]  Mine2   (0)", PresetRows(s[4]));
+        Assert.Equal("[+]  ExtraSlots   (9)", PresetRows(s[5]));
+        Assert.Equal("[+]  Emotes   (23)", PresetRows(s[6]));
+        Assert.Empty(Directory.GetFiles(presets));
+
+        // A preset dragged onto the entries and onto a wheel is copied; a group dropped on the presets list becomes one.
+        using Game second = Editor(entries: Fixture);
+        s = Screens(second.Run("tap F9", Drag(450, 314, 700, 800), Drag(800, 419, 600, 450), "print",
+            "clicktext Wheels", "clicktext + Add wheel", Drag(450, 384, 349, 800), "clicktext Save"));
+        Assert.Equal("A,B,C,[+]  Tools   (1),D,E,[+]  Emotes   (23)", Rows(s[1]));
+        Assert.Equal("[+]  Emotes   (23),[+]  ExtraSlots   (9),[+]  Hotbar   (8),* [+]  Tools   (1)", PresetRows(s[1]));
+        Assert.Contains("\"label\": \"Hotbar 8\"", second.Read("RadialHub/New wheel.json"));
+    }
 }
