@@ -148,4 +148,60 @@ public class EditorTests
         Assert.Equal("[+]  Emotes   (23),[+]  ExtraSlots   (9),[+]  Hotbar   (8),* [+]  Tools   (1)", PresetRows(s[1]));
         Assert.Contains("\"label\": \"Hotbar 8\"", second.Read("RadialHub/New wheel.json"));
     }
+
+    [Fact]
+    public void LinkWindowListsTheModsKeySettingsLinksCopiesTheKeysAndRemovesTheLink()
+    {
+        using Game game = Editor(entries: Fixture);
+        string[] s = Screens(game.Run(
+            "tap F9", "click 800 314", "clicktext Link to mod shortcut...", "clicktext RadialHub  (pellaza.radialhub)", "print",
+            "clicktext EditorKey", "print", "clicktext Remove link", "print",
+            "click 800 349", "clicktext Link to mod shortcut...", "clicktext OtherMod  (example.othermod)", "clicktext Toggle", "clicktext Save"));
+        Assert.Contains("Button \"DumpUiKey ", s[1]);
+        Assert.Contains("Button \"EditorKey ", s[1]);
+        Assert.Contains("Button \"OpenKey ", s[1]);
+        Assert.Contains("Label \"Linked to RadialHub > EditorKey.  Its key now: F9.", s[2]);
+        Assert.Contains("Draw \"F9\" (1128, 456", s[2]);
+        Assert.Contains("Label \"Keys understood: F9\"", s[3]);
+        Assert.Contains("Button \"Link to mod shortcut...\"", s[3]);
+        string saved = game.Read("RadialHub/entries.json");
+        Assert.Matches("\"label\": \"A\",\\s*\"keys\": \"F9\"\\s*}", saved);
+        Assert.Matches("\"label\": \"B\",\\s*\"keys\": \"LeftAlt \\+ Alpha1\",\\s*\"link\": {[^}]*example.othermod", saved);
+    }
+
+    /// <summary>A PNG header of a 4 x 4 image: all the stand-in's image loader reads.</summary>
+    static readonly byte[] Png = Convert.FromHexString("89504e470d0a1a0a0000000d4948445200000004000000040806000000a9f19e7e0000000049454e44ae426082");
+
+    // The picker's first icon covers (576, 360), its search box at (1212, 259).
+    [Fact]
+    public void IconPickerListsTheFolderThePresetIconsAndGameItemsSearchesRescansAndSetsTheIcon()
+    {
+        using Game game = Editor(entries: Fixture);
+        Directory.CreateDirectory(Path.Combine(game.HubDir, "icons"));
+        File.WriteAllBytes(Path.Combine(game.HubDir, "icons", "star.png"), Png);
+        File.WriteAllBytes(Path.Combine(game.HubDir, "icons", "moon.JPG"), new byte[] { 0xFF, 0xD8, 0xFF, 0xC0, 0, 17, 8, 0, 4, 0, 4, 3, 0, 0, 0, 0, 0, 0, 0, 0, 0 });
+        File.WriteAllText(Path.Combine(game.HubDir, "icons", "notes.txt"), "");
+        string res = Path.Combine(game.Dir, "BepInEx", "plugins", "RadialHub", "resources", "icons");
+        Directory.CreateDirectory(res);
+        File.WriteAllBytes(Path.Combine(res, "gear.png"), Png);
+        string[] s = Screens(game.Run(
+            "tap F9", "click 800 314", "clicktext Choose icon...", "print", "click 1212 259", "type sta", "print", "click 576 360",
+            "click 800 349", "clicktext Choose icon...", "clicktext Preset icons", "clicktext Rescan folder", "print", "click 576 360",
+            "click 800 384", "clicktext Choose icon...", "clicktext Game item icons", "print", "click 1212 259", "type arr", "click 576 360",
+            "clicktext Save"));
+        Assert.Contains("Toolbar \"My icons (2)\"", s[1]);
+        Assert.Contains("Toolbar \"Preset icons (1)\"", s[1]);
+        Assert.Contains("2 icon(s)", s[1]);
+        Assert.Contains("1 icon(s)", s[2]);
+        Assert.Contains("1 icon(s)", s[3]);
+        Assert.Contains("7 icon(s)", s[4]);
+        string saved = game.Read("RadialHub/entries.json");
+        Assert.Contains("\"icon\": \"star.png\"", saved);
+        Assert.Contains("\"icon\": \"res:gear.png\"", saved);
+        Assert.Contains("\"icon\": \"game:Arrow\"", saved);
+
+        using Game bare = Editor(entries: Fixture);
+        bare.Run("tap F9", "click 800 314", "clicktext Choose icon...");
+        Assert.True(Directory.Exists(Path.Combine(bare.HubDir, "icons")));
+    }
 }
