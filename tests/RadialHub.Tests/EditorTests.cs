@@ -204,4 +204,25 @@ public class EditorTests
         bare.Run("tap F9", "click 800 314", "clicktext Choose icon...");
         Assert.True(Directory.Exists(Path.Combine(bare.HubDir, "icons")));
     }
+
+    /// <summary>The text the form's name box shows.</summary>
+    static string NameBox(string screen) => Regex.Match(screen, "Draw \"([^\"]*)\" \\(1128, 256, 4000").Groups[1].Value;
+
+    // "type" sends each letter both as a key event and in Input.inputString, as Unity does; each must count once.
+    [Fact]
+    public void TextFieldsEditWithCaretSelectionKeysAndClipboardEndOnEnterAndKeepTheirLimit()
+    {
+        using Game game = Editor(entries: Fixture);
+        string[] s = Screens(game.Run(
+            "tap F9", "click 800 314", "wait 0.5", "click 1366 271", "type bc", "tap Home", "type x", "tap End", "tap Backspace",
+            "tap Home", "tap Delete", "hold LeftShift", "tap RightArrow", "release LeftShift", "tap LeftControl+C", "tap End", "tap LeftControl+V", "print",
+            "tap LeftControl+A", "tap LeftControl+X", "tap LeftControl+V", "tap LeftControl+V", "tap Return", "type zz", "print",
+            "wait 0.5", "dblclick 1366 271", "type Hello", "print", Drag(1129, 271, 271, 1590), "type W", "print",
+            "tap LeftControl+A", "type abcdefghijklmnopqrstuvwxyzabcdefghijklmnopqrstuvwxyz", "print"));
+        Assert.Equal("AbA", NameBox(s[1]));
+        Assert.Equal("AbAAbA", NameBox(s[2]));
+        Assert.Equal("Hello", NameBox(s[3]));
+        Assert.Equal("W", NameBox(s[4]));
+        Assert.Equal("abcdefghijklmnopqrstuvwxyzabcdefghijklmn", NameBox(s[5]));
+    }
 }
