@@ -225,4 +225,32 @@ public class EditorTests
         Assert.Equal("W", NameBox(s[4]));
         Assert.Equal("abcdefghijklmnopqrstuvwxyzabcdefghijklmn", NameBox(s[5]));
     }
+
+    [Fact]
+    public void SaveWritesTheWheelsKeepsBackupsSetsOpenKeyRemovesOldFilesReloadsAndStopsOnAFailedWrite()
+    {
+        using Game game = Editor(entries: Fixture)
+            .File("RadialHub/Build.json", "{\"openKey\":\"G\",\"entries\":[{\"label\":\"Jump\",\"keys\":\"Space\"}]}")
+            .File("RadialHub/Old.json", "{\"openKey\":\"H\",\"entries\":[]}");
+        string[] s = Screens(game.Run(
+            "tap F9", "clicktext Wheels", "click 1236 471", "tap LeftControl+A", "type K",
+            "click 800 349", "wait 0.5", "click 1366 271", "tap LeftControl+A", "type Tools2", "click 1050 384", "click 1050 384",
+            "clicktext + Add wheel", "click 1236 471", "type J", "clicktext Save and close", "tap J", "print"));
+        Assert.Equal(new[] { "New wheel.json", "Tools2.json", "entries.json", "entries.json.bak" },
+            Directory.GetFiles(game.HubDir).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.Equal("K", game.Values()["General/OpenKey"]);
+        Assert.Contains("\"label\": \"Jump\"", game.Read("RadialHub/Tools2.json"));
+        Assert.Contains("\"openKey\": \"J\"", game.Read("RadialHub/New wheel.json"));
+        // J opens the new, empty wheel at once: its first page has only the edit tile.
+        Assert.Contains("Radial menu: open", s[1]);
+        Assert.Contains("[1] \"\" sub", s[1]);
+
+        // A folder in the way of Bad.json: the error shows and Old.json, deleted in the editor, stays.
+        using Game failing = Editor().File("RadialHub/Old.json", "{\"openKey\":\"H\",\"entries\":[]}");
+        Directory.CreateDirectory(Path.Combine(failing.HubDir, "Bad.json"));
+        s = Screens(failing.Run("tap F9", "clicktext Wheels", "click 1050 349", "click 1050 349",
+            "clicktext + Add wheel", "click 1366 271", "tap LeftControl+A", "type Bad", "clicktext Save", "print"));
+        Assert.Contains("Label \"Could not save 'Bad': ", s[1]);
+        Assert.True(File.Exists(Path.Combine(failing.HubDir, "Old.json")));
+    }
 }
