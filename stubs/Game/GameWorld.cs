@@ -88,9 +88,11 @@ public static class GameWorld
     {
         var lines = RadialBase.Describe();
         lines.Add("Map: " + (Minimap.instance != null && Minimap.instance.IsOpen() ? "open" : "closed"));
+        lines.Add("Cursor: " + (UnityEngine.Cursor.visible ? "shown" : "hidden") + ", " + UnityEngine.Cursor.lockState);
         Player p = Player.m_localPlayer;
         if (p != null)
         {
+            lines.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Camera: distance {0:0.##}, look {1:0.##} {2:0.##}", p.m_cameraDistance, p.m_lookYaw, p.m_lookPitch));
             if (p.m_lastEmote != "") lines.Add("Last emote: " + p.m_lastEmote);
             foreach (string m in p.m_messages.Skip(Math.Max(0, p.m_messages.Count - 5))) lines.Add("Message " + m);
         }

@@ -253,4 +253,53 @@ public class EditorTests
         Assert.Contains("Label \"Could not save 'Bad': ", s[1]);
         Assert.True(File.Exists(Path.Combine(failing.HubDir, "Old.json")));
     }
+
+    [Fact]
+    public void HelpTooltipsTheStatusBoxAndItsCloseAndWindowScaleTakenAtOnce()
+    {
+        using Game game = Editor();
+        string[] s = Screens(game.Run("tap F9", "move 584 204", "print", "clicktext Wheels", "clicktext + Add wheel", "print",
+            "click 1588 810", "print", "set Editor/WindowScale 0.5", "print"));
+        Assert.Contains("Label \"Ready-made groups for popular mods.", s[1]);
+        Assert.DoesNotContain("Ready-made groups", s[2]);
+        Assert.Contains("Label \"Wheel created.", s[2]);
+        Assert.DoesNotContain("Wheel created.", s[3]);
+        Assert.Contains("Window \"\" (302, 160, 1316, 760)", s[3]);
+        Assert.Matches("Window \"\" \\([\\d.]+, [\\d.]+, 921.2, 532\\)", s[4]);
+    }
+
+    // The game stand-in prints the map, the cursor and its camera (distance from the wheel, look from the mouse).
+    [Fact]
+    public void WhileOpenTheGameGetsNoKeysMapWheelOrLookAndTheCursorIsFree()
+    {
+        using Game game = Editor();
+        string log = game.Run("tap M", "print", "tap M", "hold LeftAlt", "tap 1", "release LeftAlt", "moveby 30 0", "scroll 1", "print",
+            "tap F9", "tap X", "tap M", "tap 2", "hold LeftAlt", "tap 1", "release LeftAlt", "move 900 500", "scroll 2", "moveby 30 0",
+            "print", "tap Escape", "print");
+        string[] s = Screens(log);
+        Assert.Contains("Map: open", s[1]);
+        Assert.Contains("Camera: distance 3, look 3 0", s[2]);
+        Assert.Contains("Cursor: shown, None", s[3]);
+        Assert.Contains("Map: closed", s[3]);
+        Assert.Contains("Camera: distance 3, look 3 0", s[3]);
+        Assert.Contains("RadialHub editor", s[4]);
+        Assert.DoesNotContain("Player sits", log);
+        Assert.DoesNotContain("hotbar slot 2", log);
+        Assert.Equal(1, BuiltInWheelTests.Count(log, "[OtherMod] Toggle (Input)"));
+    }
+
+    [Fact]
+    public void AnEmptyWheelNameKeysThatDoNotParseAndATakenPresetNameGetTheirAnswer()
+    {
+        using Game game = Editor();
+        string[] s = Screens(game.Run("tap F9", "clicktext Wheels", "clicktext + Add wheel", "click 1366 271", "tap LeftControl+A",
+            "tap Backspace", "click 1236 471", "type Nope", "print", "clicktext Save", "print",
+            "clicktext + New preset", "wait 0.5", "click 1366 271", "tap LeftControl+A", "type Hotbar", "clicktext Save presets (1)", "print"));
+        Assert.Contains("Label \"This key will not work yet: unknown key 'Nope'\"", s[1]);
+        Assert.Contains("1 wheel(s) have an open key problem.", s[2]);
+        Assert.Contains("Draw \"New wheel   (Nope)\"", s[2]);
+        Assert.Contains("Draw \"[+]  Hotbar (2)   (0)\"", s[3]);
+        Assert.True(File.Exists(Path.Combine(game.HubDir, "New wheel.json")));
+        Assert.True(File.Exists(Path.Combine(game.HubDir, "presets", "Hotbar (2).json")));
+    }
 }
