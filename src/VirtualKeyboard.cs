@@ -28,6 +28,13 @@ namespace RadialHub
         private static readonly List<Hold> holds = new List<Hold>();
         private static readonly HashSet<Key> down = new HashSet<Key>();
         /// <summary>
+        /// Keys released in releasedFrame. Their release events are not applied before the next
+        /// input update, so later events of the same frame, copied from the device, still show
+        /// them pressed and must write them up again.
+        /// </summary>
+        private static readonly HashSet<Key> released = new HashSet<Key>();
+        private static int releasedFrame = -1;
+        /// <summary>
         /// Cached mapping method; while the lookup returns null it is tried again on every call.
         /// </summary>
         private static MethodInfo gameMapper;
@@ -109,6 +116,8 @@ namespace RadialHub
             // The key stays down while any hold of it remains.
             if (holds.Exists(h => h.key == key)) return; // another hold still active
             down.Remove(key);
+            if (releasedFrame != Time.frameCount) { released.Clear(); releasedFrame = Time.frameCount; }
+            released.Add(key);
             Send(key, false);
         }
 
@@ -122,6 +131,9 @@ namespace RadialHub
             {
                 foreach (Key k in down)
                     kb[k].WriteValueIntoEvent(1f, ptr);
+                if (releasedFrame == Time.frameCount)
+                    foreach (Key k in released)
+                        if (!down.Contains(k)) kb[k].WriteValueIntoEvent(0f, ptr);
                 // On release the key has already left down, so it is written as 0 while the other
                 // pressed keys stay at 1.
                 kb[key].WriteValueIntoEvent(pressed ? 1f : 0f, ptr);
