@@ -31,9 +31,14 @@ namespace ExtraSlots
         void Update()
         {
             foreach (var (key, entry) in shortcuts)
-                if (entry.Value.IsDown())
-                    // System.Console: the game's assembly has a Console class of its own.
-                    System.Console.WriteLine("[ExtraSlots] uses " + key);
+            {
+                // Read here with Input itself (not KeyboardShortcut.IsDown), so the reads come from this mod's Update.
+                KeyboardShortcut shortcut = entry.Value;
+                bool down = shortcut.MainKey != KeyCode.None && Input.GetKeyDown(shortcut.MainKey);
+                foreach (KeyCode modifier in shortcut.Modifiers) down = down && Input.GetKey(modifier);
+                // System.Console: the game's assembly has a Console class of its own.
+                if (down) System.Console.WriteLine("[ExtraSlots] uses " + key);
+            }
         }
     }
 

@@ -1,5 +1,6 @@
-// Stand-in for any other mod with a hotkey: one KeyboardShortcut setting, read every frame both through
-// Unity's legacy Input and through the Input System, printing a line for each way that sees it.
+// Stand-in for any other mod with a hotkey: one KeyboardShortcut setting, read every frame through
+// Unity's legacy Input, through the game's ZInput and through the Input System, printing a line for
+// each way that sees it.
 using System;
 using System.Linq;
 using BepInEx;
@@ -22,11 +23,15 @@ namespace OtherMod
         void Update()
         {
             KeyboardShortcut shortcut = toggle.Value;
-            if (shortcut.IsDown()) System.Console.WriteLine("[OtherMod] Toggle (Input)");
+            if (shortcut.MainKey == KeyCode.None) return;
+            if (Input.GetKeyDown(shortcut.MainKey) && shortcut.Modifiers.All(Input.GetKey))
+                System.Console.WriteLine("[OtherMod] Toggle (Input)");
+            if (ZInput.GetKeyDown(shortcut.MainKey) && shortcut.Modifiers.All(k => ZInput.GetKey(k)))
+                System.Console.WriteLine("[OtherMod] Toggle (ZInput)");
             if (DownInInputSystem(shortcut)) System.Console.WriteLine("[OtherMod] Toggle (Input System)");
         }
 
-        /// <summary>The same test as KeyboardShortcut.IsDown, read from Keyboard.current instead.</summary>
+        /// <summary>The same test, read from Keyboard.current instead.</summary>
         static bool DownInInputSystem(KeyboardShortcut shortcut)
         {
             Keyboard keyboard = Keyboard.current;

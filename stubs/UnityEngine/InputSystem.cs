@@ -334,7 +334,8 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        /// <summary>A delta event with just the keys the host pressed or released since the last update.</summary>
+        /// <summary>When the host pressed or released a key since the last update, a state event with the whole
+        /// keyboard as the host holds it, as a keyboard's backend sends it: every key not held is up.</summary>
         static void PhysicalKeyboard(List<InputEvent> events)
         {
             var now = new HashSet<Key>();
@@ -343,9 +344,8 @@ namespace UnityEngine.InputSystem
             Keyboard kb = Keyboard.current;
             if (kb != null && !now.SetEquals(physicalKeys))
             {
-                var e = new InputEvent(typeof(DeltaStateEvent), kb);
-                foreach (Key k in now) if (!physicalKeys.Contains(k)) e.values[kb[k]] = 1f;
-                foreach (Key k in physicalKeys) if (!now.Contains(k)) e.values[kb[k]] = 0f;
+                var e = new InputEvent(typeof(StateEvent), kb);
+                foreach (KeyControl c in kb.allKeys) e.values[c] = now.Contains(c.keyCode) ? 1f : 0f;
                 events.Add(e);
             }
             physicalKeys.Clear();
