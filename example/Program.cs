@@ -186,6 +186,9 @@ static class Program
         System.Console.WriteLine("=== screen (frame " + Time.frameCount + ", mouse " + Engine.MousePosition + ") ===");
         foreach (string l in GUIRecord.Lines()) System.Console.WriteLine("  " + l);
         System.Console.WriteLine(GameWorld.ScreenText());
+        // The keyboard as the Input System sees it, for readers of Keyboard.current.
+        var held = UnityEngine.InputSystem.Keyboard.current.allKeys.Where(k => k.isPressed).Select(k => k.keyCode.ToString());
+        System.Console.WriteLine("Input System keys held: " + string.Join(" ", held));
         System.Console.WriteLine("=== end ===");
     }
 }
