@@ -119,6 +119,17 @@ static class Program
                 for (float t = Numbers(arg)[0]; t > 0; t -= 1f / 60f) Engine.Frame();
                 break;
             case "set": Set(arg); Engine.Frame(); break;
+            case "radialdata":
+                // A field of the game's radial data, e.g. its "release to use" setting.
+                string[] f = arg.Split(' ', 2);
+                System.Reflection.FieldInfo field = typeof(Valheim.UI.RadialData).GetField(f[0]) ?? throw new ArgumentException("no RadialData field " + f[0]);
+                field.SetValue(Valheim.UI.RadialData.SO, Convert.ChangeType(f[1], field.FieldType, CultureInfo.InvariantCulture));
+                Engine.Frame();
+                break;
+            case "destroy":
+                UnityEngine.Object.Destroy(GameObject.Find(arg) ?? throw new ArgumentException("no game object '" + arg + "'"));
+                Engine.Frame();
+                break;
             case "print": Print(); break;
             default: throw new ArgumentException("unknown command '" + cmd + "'");
         }

@@ -109,8 +109,15 @@ namespace RadialHub
             // The key stays down while any hold of it remains.
             if (holds.Exists(h => h.key == key)) return; // another hold still active
             down.Remove(key);
+            if (releasedFrame != Time.frameCount) { releasedThisFrame.Clear(); releasedFrame = Time.frameCount; }
+            releasedThisFrame.Add(key);
             Send(key, false);
         }
+
+        // Keys released earlier in this frame: their events are still queued, so the device state
+        // that each new event copies still shows them pressed.
+        private static readonly HashSet<Key> releasedThisFrame = new HashSet<Key>();
+        private static int releasedFrame = -1;
 
         private static void Send(Key key, bool pressed)
         {
@@ -122,6 +129,8 @@ namespace RadialHub
             {
                 foreach (Key k in down)
                     kb[k].WriteValueIntoEvent(1f, ptr);
+                foreach (Key k in releasedThisFrame)
+                    if (!down.Contains(k)) kb[k].WriteValueIntoEvent(0f, ptr);
                 // On release the key has already left down, so it is written as 0 while the other
                 // pressed keys stay at 1.
                 kb[key].WriteValueIntoEvent(pressed ? 1f : 0f, ptr);

@@ -283,7 +283,8 @@ namespace Valheim.UI
         public void Open(ValheimRadialConfig config, ValheimRadialConfig backConfig)
         {
             if (Active && !Closing) return;
-            if (!CanOpen || InRadialBlockingPlaceMode || config == null) { GameWorld.Say("Radial menu cannot open"); return; }
+            // The wheel acts for the local player (emotes, items), so without one it stays shut.
+            if (!CanOpen || InRadialBlockingPlaceMode || config == null || Player.m_localPlayer == null) { GameWorld.Say("Radial menu cannot open"); return; }
             if (Closing) FinishClose();
             Active = true;
             openFrame = Time.frameCount;

@@ -1,5 +1,6 @@
 // Stand-in for any other mod with a hotkey: one KeyboardShortcut setting, read every frame both through
-// Unity's legacy Input and through the Input System, printing a line for each way that sees it.
+// Unity's legacy Input and through the Input System, printing a line for each way that sees it, and
+// one when the held shortcut is let go.
 using System;
 using System.Linq;
 using BepInEx;
@@ -13,6 +14,7 @@ namespace OtherMod
     public class OtherModPlugin : BaseUnityPlugin
     {
         ConfigEntry<KeyboardShortcut> toggle;
+        bool held;
 
         void Awake()
         {
@@ -24,6 +26,10 @@ namespace OtherMod
             KeyboardShortcut shortcut = toggle.Value;
             if (shortcut.IsDown()) System.Console.WriteLine("[OtherMod] Toggle (Input)");
             if (DownInInputSystem(shortcut)) System.Console.WriteLine("[OtherMod] Toggle (Input System)");
+            // A held shortcut counts as let go once its main key or a modifier is up.
+            bool pressed = shortcut.IsPressed();
+            if (held && !pressed) System.Console.WriteLine("[OtherMod] Toggle released (Input)");
+            held = pressed;
         }
 
         /// <summary>The same test as KeyboardShortcut.IsDown, read from Keyboard.current instead.</summary>
