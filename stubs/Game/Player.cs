@@ -27,6 +27,11 @@ public class Player : MonoBehaviour
 
     void Update()
     {
+        // An equipped torch burns down, a point a second, whatever the player is doing.
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (item.m_equipped && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch)
+                item.m_durability = Mathf.Max(0f, item.m_durability - Time.deltaTime);
+
         RadialBase radial = Hud.instance != null ? Hud.instance.m_radialMenu : null;
         // The camera follows the mouse unless the game's wheel has the pointer.
         if (radial == null || !radial.Active)

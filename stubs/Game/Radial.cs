@@ -430,7 +430,7 @@ namespace Valheim.UI
             var lines = new List<string>();
             RadialBase r = Hud.instance != null ? Hud.instance.m_radialMenu : null;
             if (r == null) { lines.Add("Radial menu: none"); return lines; }
-            if (!r.Active) { lines.Add("Radial menu: closed"); return lines; }
+            if (!r.Active) { lines.Add("Radial menu: closed, scale " + F(r.transform.localScale.x)); return lines; }
             lines.Add("Radial menu: " + (r.Closing ? "closing" : "open") + ", page " + (r.current != null ? r.current.name : "?")
                 + ", " + r.elements.Count + " tiles, back configs " + r.m_backConfigs.Count
                 + ", scale " + F(r.transform.localScale.x) + ", centre \"" + (r.m_centerText != null ? r.m_centerText.text : "") + "\"");
