@@ -283,7 +283,8 @@ namespace Valheim.UI
         public void Open(ValheimRadialConfig config, ValheimRadialConfig backConfig)
         {
             if (Active && !Closing) return;
-            if (!CanOpen || InRadialBlockingPlaceMode || config == null) { GameWorld.Say("Radial menu cannot open"); return; }
+            // The wheel acts for the local player (emotes, items), so without one it stays shut.
+            if (!CanOpen || InRadialBlockingPlaceMode || config == null || Player.m_localPlayer == null) { GameWorld.Say("Radial menu cannot open"); return; }
             if (Closing) FinishClose();
             Active = true;
             openFrame = Time.frameCount;
@@ -429,7 +430,7 @@ namespace Valheim.UI
             var lines = new List<string>();
             RadialBase r = Hud.instance != null ? Hud.instance.m_radialMenu : null;
             if (r == null) { lines.Add("Radial menu: none"); return lines; }
-            if (!r.Active) { lines.Add("Radial menu: closed"); return lines; }
+            if (!r.Active) { lines.Add("Radial menu: closed, scale " + F(r.transform.localScale.x)); return lines; }
             lines.Add("Radial menu: " + (r.Closing ? "closing" : "open") + ", page " + (r.current != null ? r.current.name : "?")
                 + ", " + r.elements.Count + " tiles, back configs " + r.m_backConfigs.Count
                 + ", scale " + F(r.transform.localScale.x) + ", centre \"" + (r.m_centerText != null ? r.m_centerText.text : "") + "\"");
