@@ -983,6 +983,7 @@ namespace UnityEngine
                 string s = Kind + " \"" + (Text ?? "").Replace("\n", "\\n") + "\" " + string.Format(f, "({0:0.#}, {1:0.#}, {2:0.#}, {3:0.#})", Rect.x, Rect.y, Rect.width, Rect.height);
                 if (!string.IsNullOrEmpty(Texture)) s += " tex=" + Texture;
                 if (Color != UnityEngine.Color.white) s += string.Format(f, " color=({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", Color.r, Color.g, Color.b, Color.a);
+                if (!string.IsNullOrEmpty(Text) && TextColor != UnityEngine.Color.black) s += string.Format(f, " text=({0:0.##}, {1:0.##}, {2:0.##})", TextColor.r, TextColor.g, TextColor.b);
                 if (Window != null) s += " win=" + Window;
                 if (!Enabled) s += " disabled";
                 if (Clipped) s += " clipped";

@@ -131,7 +131,7 @@ public class EditorTests
         s = s.Concat(Screens(game.Run("tap F9", "clicktext Active mods", "print",
             "click 556 349", "click 556 349", "print", "clicktext All", "click 460 273", "type emo", "print")).Skip(1)).ToArray();
         Assert.Contains("PRESET   (built-in preset: read-only)", s[1]);
-        Assert.Contains("Draw \"Hotbar\" (1128, 256, 4000, 30) win=5392545 disabled", s[1]);
+        Assert.Matches("Draw \"Hotbar\" \\(1128, 256, 4000, 30\\)[^\\n]* disabled", s[1]);
         Assert.Equal("[+]  Emotes   (23),[+]  ExtraSlots   (9),[-]  Hotbar   (8)", PresetRows(s[1]));
         Assert.Equal("* [+]  Mine   (0)", PresetRows(s[2]));
         Assert.Contains("Saved 1 preset(s)", s[3]);
@@ -259,13 +259,15 @@ public class EditorTests
     {
         using Game game = Editor();
         string[] s = Screens(game.Run("tap F9", "move 584 204", "print", "clicktext Wheels", "clicktext + Add wheel", "print",
-            "click 1588 810", "print", "set Editor/WindowScale 0.5", "print"));
+            "click 1588 810", "print", "set Editor/WindowScale 0.5", "set Editor/TitleTextColor FF0000FF", "print"));
         Assert.Contains("Label \"Ready-made groups for popular mods.", s[1]);
         Assert.DoesNotContain("Ready-made groups", s[2]);
         Assert.Contains("Label \"Wheel created.", s[2]);
         Assert.DoesNotContain("Wheel created.", s[3]);
         Assert.Contains("Window \"\" (302, 160, 1316, 760)", s[3]);
         Assert.Matches("Window \"\" \\([\\d.]+, [\\d.]+, 921.2, 532\\)", s[4]);
+        Assert.Matches("Label \"RadialHub editor[^\"]*\" [^\\n]* text=\\(1, 0.78, 0.25\\)", s[3]);
+        Assert.Matches("Label \"RadialHub editor[^\"]*\" [^\\n]* text=\\(1, 0, 0\\)", s[4]);
     }
 
     // The game stand-in prints the map, the cursor and its camera (distance from the wheel, look from the mouse).
