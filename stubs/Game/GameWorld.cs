@@ -89,6 +89,8 @@ public static class GameWorld
         var lines = RadialBase.Describe();
         lines.Add("Map: " + (Minimap.instance != null && Minimap.instance.IsOpen() ? "open" : "closed"));
         lines.Add("Cursor: " + (UnityEngine.Cursor.visible ? "shown" : "hidden") + ", " + UnityEngine.Cursor.lockState);
+        EventSystem events = EventSystem.current;
+        lines.Add("UI input: " + (events != null && events.GetComponents<BaseInputModule>().Any(m => m.enabled) ? "on" : "off"));
         Player p = Player.m_localPlayer;
         if (p != null)
         {

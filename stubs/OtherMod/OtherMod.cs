@@ -1,6 +1,6 @@
 // Stand-in for any other mod with a hotkey: one KeyboardShortcut setting, read every frame through
 // Unity's legacy Input, through the game's ZInput and through the Input System, printing a line for
-// each way that sees it, and one when the held shortcut is let go.
+// each way that sees it, and one when the held shortcut is let go; it also reports the mouse wheel.
 using System;
 using System.Linq;
 using BepInEx;
@@ -30,6 +30,9 @@ namespace OtherMod
             if (ZInput.GetKeyDown(shortcut.MainKey) && shortcut.Modifiers.All(k => ZInput.GetKey(k)))
                 System.Console.WriteLine("[OtherMod] Toggle (ZInput)");
             if (DownInInputSystem(shortcut)) System.Console.WriteLine("[OtherMod] Toggle (Input System)");
+            // The mouse wheel, as a mod that zooms something reads it.
+            float axis = Input.GetAxis("Mouse ScrollWheel"), wheel = Mouse.current != null ? Mouse.current.scroll.ReadValue().y : 0f;
+            if (axis != 0f || wheel != 0f) System.Console.WriteLine("[OtherMod] scroll: axis " + axis + ", Input System " + wheel);
             // A held shortcut counts as let go once its main key or a modifier is up.
             bool pressed = shortcut.IsPressed();
             if (held && !pressed) System.Console.WriteLine("[OtherMod] Toggle released (Input)");

@@ -282,12 +282,17 @@ public class EditorTests
         Assert.Contains("Map: open", s[1]);
         Assert.Contains("Camera: distance 3, look 3 0", s[2]);
         Assert.Contains("Cursor: shown, None", s[3]);
+        Assert.Contains("UI input: on", s[2]);
+        Assert.Contains("UI input: off", s[3]);
         Assert.Contains("Map: closed", s[3]);
         Assert.Contains("Camera: distance 3, look 3 0", s[3]);
         Assert.Contains("RadialHub editor", s[4]);
         Assert.DoesNotContain("Player sits", log);
         Assert.DoesNotContain("hotbar slot 2", log);
         Assert.Equal(1, BuiltInWheelTests.Count(log, "[OtherMod] Toggle (Input)"));
+        // Only the wheel turned before the editor opened reaches the mod, by the axis and by the Input System.
+        Assert.Equal(1, BuiltInWheelTests.Count(log, "[OtherMod] scroll: axis 0.1, Input System 1"));
+        Assert.Equal(1, BuiltInWheelTests.Count(log, "[OtherMod] scroll"));
     }
 
     [Fact]
