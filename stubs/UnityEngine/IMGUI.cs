@@ -451,35 +451,38 @@ namespace UnityEngine
         {
             int id = GUIUtility.GetControlID(FocusType.Passive, position);
             Event ev = Event.current;
+            if (ev.GetTypeForControl(id) == EventType.Repaint)
+                (style ?? GUIStyle.none).DrawControl("Button", position, content, id, false);
+            else if (Released(id, position, ev) && position.Contains(ev.mousePosition))
+            {
+                changed = true;
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The press, drag and release of a clickable control: a press on it makes it the hot
+        /// control; true on the release of that press, wherever the pointer is.
+        /// </summary>
+        static bool Released(int id, Rect position, Event ev)
+        {
             switch (ev.GetTypeForControl(id))
             {
                 case EventType.MouseDown:
-                    if (enabled && position.Contains(ev.mousePosition))
-                    {
-                        GUIUtility.hotControl = id;
-                        ev.Use();
-                    }
-                    break;
+                    if (enabled && position.Contains(ev.mousePosition)) { GUIUtility.hotControl = id; ev.Use(); }
+                    return false;
                 case EventType.MouseDrag:
                     if (GUIUtility.hotControl == id) ev.Use();
-                    break;
+                    return false;
                 case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        ev.Use();
-                        if (position.Contains(ev.mousePosition))
-                        {
-                            changed = true;
-                            return true;
-                        }
-                    }
-                    break;
-                case EventType.Repaint:
-                    (style ?? GUIStyle.none).DrawControl("Button", position, content, id, false);
-                    break;
+                    if (GUIUtility.hotControl != id) return false;
+                    GUIUtility.hotControl = 0;
+                    ev.Use();
+                    return true;
+                default:
+                    return false;
             }
-            return false;
         }
 
         /// <summary>A row of buttons sharing the width; the one released on becomes the selection.</summary>
@@ -492,27 +495,11 @@ namespace UnityEngine
             if (n == 0) return selected;
             Event ev = Event.current;
             Rect Cell(int i) => new Rect(position.x + i * position.width / n, position.y, position.width / n, position.height);
-            switch (ev.GetTypeForControl(id))
-            {
-                case EventType.MouseDown:
-                    if (enabled && position.Contains(ev.mousePosition)) { GUIUtility.hotControl = id; ev.Use(); }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) ev.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        ev.Use();
-                        for (int i = 0; i < n; i++)
-                            if (Cell(i).Contains(ev.mousePosition) && i != selected) { selected = i; changed = true; }
-                    }
-                    break;
-                case EventType.Repaint:
-                    for (int i = 0; i < n; i++) (style ?? GUIStyle.none).DrawControl("Toolbar", Cell(i), new GUIContent(texts[i]), id, i == selected);
-                    break;
-            }
+            if (ev.GetTypeForControl(id) == EventType.Repaint)
+                for (int i = 0; i < n; i++) (style ?? GUIStyle.none).DrawControl("Toolbar", Cell(i), new GUIContent(texts[i]), id, i == selected);
+            else if (Released(id, position, ev))
+                for (int i = 0; i < n; i++)
+                    if (Cell(i).Contains(ev.mousePosition) && i != selected) { selected = i; changed = true; }
             return selected;
         }
 
