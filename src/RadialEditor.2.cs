@@ -2968,6 +2968,19 @@ namespace RadialHub
                 w.data.closeMode = chosenClose == 0 ? (CloseMode?)null : (CloseMode)(chosenClose - 1);
                 dirty = true;
             }
+
+            GUI.Label(Ui.LastUsedLabel, "Last used tile");
+            HelpIcon(Ui.LastUsedHelp, "Show: the last slot of this wheel's first page shows the entry you used last from this wheel (native wheel only). Picking it does the same again. It is remembered until the game is closed.\n" +
+                "The main wheel has no such switch here: its tile is the ShowLastUsedTile setting of the config.");
+            int shown = w.data.showLastUsed ? 1 : 0;
+            int chosenShown = shown;
+            if (GUI.Button(Ui.LastUsedHide, "Hide", shown == 0 ? btnSelStyle : skin.button)) chosenShown = 0;
+            if (GUI.Button(Ui.LastUsedShow, "Show", shown == 1 ? btnSelStyle : skin.button)) chosenShown = 1;
+            if (chosenShown != shown)
+            {
+                w.data.showLastUsed = chosenShown == 1;
+                dirty = true;
+            }
             CloseMode effective = Wheels.EffectiveClose(w.data);
             string note = (w.data.closeMode.HasValue ? "Closing: " : "Closing like the main wheel (" + effective + "): ") + CloseDescription(effective);
             GUI.Label(Ui.WheelNote, note, wrapStyle);

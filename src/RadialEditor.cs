@@ -430,7 +430,15 @@ namespace RadialHub
         public static readonly Rect Close1 = Sh(626f, 510f, 112f, 32f);
         public static readonly Rect Close2 = Sh(742f, 510f, 112f, 32f);
         public static readonly Rect Close3 = Sh(858f, 510f, 128f, 32f);
-        public static readonly Rect WheelNote = Sh(510f, 552f, 476f, 78f);
+        /// <summary>
+        /// The last-used row of a wheel keeps its label and buttons on one line, so WheelNote below
+        /// it still has room for two lines.
+        /// </summary>
+        public static readonly Rect LastUsedLabel = Sh(510f, 555f, 200f, 22f);
+        public static readonly Rect LastUsedHelp = Sh(622f, 553f, 20f, 20f);
+        public static readonly Rect LastUsedHide = Sh(742f, 550f, 112f, 32f);
+        public static readonly Rect LastUsedShow = Sh(858f, 550f, 128f, 32f);
+        public static readonly Rect WheelNote = Sh(510f, 588f, 476f, 44f);
         public static readonly Rect MovePanel = Sh(510f, 524f, 476f, 106f);
         public static readonly Rect MovePanelUp = Sh(510f, 296f, 476f, 240f);
         public static readonly Rect DescLabel = Sh(510f, 408f, 200f, 22f);

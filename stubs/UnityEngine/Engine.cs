@@ -135,9 +135,10 @@ namespace UnityEngine
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool GetKeyUp(KeyCode key) => Engine.up.Contains(key);
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        // Calls of their own, as in Unity: the plugin's patches of the key reads must not reach them.
+        public static bool GetMouseButton(int button) => Engine.heldBefore.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => Engine.down.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => Engine.up.Contains(KeyCode.Mouse0 + button);
 
         public static bool anyKey => Engine.heldBefore.Count > 0;
         public static bool anyKeyDown => Engine.down.Count > 0;

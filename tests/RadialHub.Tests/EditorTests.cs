@@ -55,7 +55,7 @@ public class EditorTests
             "click 1366 271", "tap LeftControl+A", "type Build", "click 1236 471", "type F", "print",
             "clicktext Record keys", "hold LeftAlt", "tap G", "release LeftAlt",
             "clicktext Choose icon...", "clicktext Game item icons", "click 576 331",
-            "clicktext Group style", "clicktext Toggle",
+            "clicktext Group style", "clicktext Toggle", "clicktext Show",
             "clicktext + Add wheel", Drag(800, 385, 335),
             "clicktext + Add wheel", "click 1050 419", "print", "click 1050 419", "print",
             "click 860 273", "type bui", "print", "clicktext Save"));
@@ -70,9 +70,16 @@ public class EditorTests
         Assert.Contains("\"icon\": \"game:", build);
         Assert.Contains("\"groupStyle\": true", build);
         Assert.Contains("\"closeMode\": 0", build);
+        Assert.Contains("\"showLastUsed\": true", build);
         Assert.Contains("\"order\": 2", build);
         Assert.Contains("\"order\": 1", game.Read("RadialHub/New wheel.json"));
         Assert.False(File.Exists(Path.Combine(game.HubDir, "New wheel (2).json")));
+
+        // Main's tile stays on the ShowLastUsedTile setting; Build, saved with it on, is switched off.
+        s = Screens(game.Run("tap F9", "clicktext Wheels", "print", "click 800 368", "clicktext Hide", "clicktext Save"));
+        Assert.Contains("MAIN WHEEL", s[1]);
+        Assert.DoesNotContain("Last used tile", s[1]);
+        Assert.Contains("\"showLastUsed\": false", game.Read("RadialHub/Build.json"));
     }
 
     [Fact]
@@ -277,7 +284,7 @@ public class EditorTests
         using Game game = Editor();
         string log = game.Run("tap M", "print", "tap M", "hold LeftAlt", "tap 1", "release LeftAlt", "moveby 30 0", "scroll 1", "print",
             "tap F9", "tap X", "tap M", "tap 2", "hold LeftAlt", "tap 1", "release LeftAlt", "move 900 500", "scroll 2", "moveby 30 0",
-            "print", "tap Escape", "print");
+            "print", "move 960 200", "press", "move 5 5", "print", "unpress", "print", "tap Escape", "print");
         string[] s = Screens(log);
         Assert.Contains("Map: open", s[1]);
         Assert.Contains("Camera: distance 3, look 3 0", s[2]);
@@ -286,7 +293,10 @@ public class EditorTests
         Assert.Contains("UI input: off", s[3]);
         Assert.Contains("Map: closed", s[3]);
         Assert.Contains("Camera: distance 3, look 3 0", s[3]);
-        Assert.Contains("RadialHub editor", s[4]);
+        // A press that starts over the editor keeps the game's UI out until it is let go, wherever it is dragged.
+        Assert.Contains("UI input: off", s[4]);
+        Assert.Contains("UI input: on", s[5]);
+        Assert.Contains("RadialHub editor", s[6]);
         Assert.DoesNotContain("Player sits", log);
         Assert.DoesNotContain("hotbar slot 2", log);
         Assert.Equal(1, BuiltInWheelTests.Count(log, "[OtherMod] Toggle (Input)"));
