@@ -2939,15 +2939,7 @@ namespace RadialHub
             HelpIcon(Ui.WhenHelp, "Main wheel style: the first page works like the first page of the main wheel: it has as many slots as the Slots setting of the config (empty ones stay empty).\n" +
                 "Group style: the first page works like a group: it shows only as many tiles as the wheel has entries.");
             // Anything but true counts as main wheel style.
-            int style = w.data.groupStyle == true ? 1 : 0;
-            int chosenStyle = style;
-            if (GUI.Button(Ui.ModeDefault, "Main wheel style", style == 0 ? btnSelStyle : skin.button)) chosenStyle = 0;
-            if (GUI.Button(Ui.ModeEarly, "Group style", style == 1 ? btnSelStyle : skin.button)) chosenStyle = 1;
-            if (chosenStyle != style)
-            {
-                w.data.groupStyle = chosenStyle == 1;
-                dirty = true;
-            }
+            w.data.groupStyle = Switch(Ui.ModeDefault, "Main wheel style", Ui.ModeEarly, "Group style", w.data.groupStyle == true);
 
             GUI.Label(Ui.CloseLabel, "Closing");
             HelpIcon(Ui.CloseHelp, "How this wheel opens and closes.\n" +
@@ -2972,18 +2964,23 @@ namespace RadialHub
             GUI.Label(Ui.LastUsedLabel, "Last used tile");
             HelpIcon(Ui.LastUsedHelp, "Show: the last slot of this wheel's first page shows the entry you used last from this wheel (native wheel only). Picking it does the same again. It is remembered until the game is closed.\n" +
                 "The main wheel has no such switch here: its tile is the ShowLastUsedTile setting of the config.");
-            int shown = w.data.showLastUsed ? 1 : 0;
-            int chosenShown = shown;
-            if (GUI.Button(Ui.LastUsedHide, "Hide", shown == 0 ? btnSelStyle : skin.button)) chosenShown = 0;
-            if (GUI.Button(Ui.LastUsedShow, "Show", shown == 1 ? btnSelStyle : skin.button)) chosenShown = 1;
-            if (chosenShown != shown)
-            {
-                w.data.showLastUsed = chosenShown == 1;
-                dirty = true;
-            }
+            w.data.showLastUsed = Switch(Ui.LastUsedHide, "Hide", Ui.LastUsedShow, "Show", w.data.showLastUsed);
             CloseMode effective = Wheels.EffectiveClose(w.data);
             string note = (w.data.closeMode.HasValue ? "Closing: " : "Closing like the main wheel (" + effective + "): ") + CloseDescription(effective);
             GUI.Label(Ui.WheelNote, note, wrapStyle);
+        }
+
+        /// <summary>
+        /// Two buttons for one switch of a wheel: the one for the current value is drawn selected. A
+        /// click on the other marks the wheels changed. Returns the value after this event.
+        /// </summary>
+        bool Switch(Rect offRect, string offLabel, Rect onRect, string onLabel, bool value)
+        {
+            bool chosen = value;
+            if (GUI.Button(offRect, offLabel, value ? skin.button : btnSelStyle)) chosen = false;
+            if (GUI.Button(onRect, onLabel, value ? btnSelStyle : skin.button)) chosen = true;
+            if (chosen != value) dirty = true;
+            return chosen;
         }
 
         void DrawMovePanel(Row row, Entry moving)
