@@ -3055,8 +3055,8 @@ namespace RadialHub
             if (GUI.Button(Ui.SaveClose, "Save and close")) Save(true);
             if (GUI.Button(Ui.CloseBtn, confirmDiscard ? "Discard changes?" : "Close"))
             {
-                // Closing with unsaved changes needs a second click; Save or reopening the editor
-                // clears the pending confirmation.
+                // Closing with unsaved changes needs a second click; Save (with no preset left
+                // unsaved) or reopening the editor clears the pending confirmation.
                 if (AnyUnsaved && !confirmDiscard)
                 {
                     confirmDiscard = true;
@@ -3146,7 +3146,13 @@ namespace RadialHub
                     + (invalid > 0 ? "  -  " + invalid + " shortcut(s) have keys that will not work yet." : "")
                     + (keyProblems > 0 ? "  -  " + keyProblems + " wheel(s) have an open key problem." : "")
                     + (mainKeyNote != null ? "  " + mainKeyNote : "");
-                if (close) Close();
+                // Unsaved presets keep the editor open and ask first, as Close does.
+                if (close && AnyUnsaved)
+                {
+                    confirmDiscard = true;
+                    status += "  Unsaved presets. Click 'Discard changes?' to close without them, or press Save presets.";
+                }
+                else if (close) Close();
             }
             catch (Exception ex)
             {

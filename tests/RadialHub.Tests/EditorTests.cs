@@ -34,7 +34,8 @@ public class EditorTests
             "tap F", "move 960 300", "click", "wait 1", "print",
             "clicktext + Add shortcut", "clicktext Close", "print", "clicktext Discard changes?", "print",
             "tap F9", "clicktext Close", "print",
-            "tap F9", "clicktext + Add group", "clicktext Save and close", "print"));
+            "tap F9", "clicktext + Add group", "clicktext Save and close", "print",
+            "tap F9", "clicktext + New preset", "clicktext Save and close", "print", "clicktext Discard changes?", "print"));
         Assert.Contains("Label \"RadialHub editor\"", s[1]);
         Assert.Contains("Label \"Entries of 'Main'", s[1]);
         Assert.Contains("Button \"Discard changes?\"", s[2]);
@@ -42,6 +43,9 @@ public class EditorTests
         Assert.DoesNotContain("RadialHub editor", s[3]);
         Assert.DoesNotContain("RadialHub editor", s[4]);
         Assert.DoesNotContain("RadialHub editor", s[5]);
+        // An unsaved preset keeps Save and close open until the discard is confirmed.
+        Assert.Contains("Button \"Discard changes?\"", s[6]);
+        Assert.DoesNotContain("RadialHub editor", s[7]);
         Assert.Contains("\"New group\"", game.Read("RadialHub/entries.json"));
         Assert.DoesNotContain("New shortcut", game.Read("RadialHub/entries.json"));
     }
