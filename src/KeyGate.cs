@@ -153,7 +153,7 @@ namespace RadialHub
             bool pastWrappers = false;
             // Only the first DMD frame is treated as a wrapper; later ones fall through to the
             // declaring-type checks.
-            bool wrapperDead = false;
+            bool dmdFrameSeen = false;
             // Thirty frames bound the cost; a stack with no mod or game frame within them gives
             // null.
             for (int i = 1; i < 30; i++)   // frame 0 is this method
@@ -168,9 +168,9 @@ namespace RadialHub
                 if (method == null) continue;
 
                 // The first dynamic (DMD) frame counts as a wrapper; the walk carries on below it.
-                if (!wrapperDead && method.Name.StartsWith("DMD<", StringComparison.Ordinal))
+                if (!dmdFrameSeen && method.Name.StartsWith("DMD<", StringComparison.Ordinal))
                 {
-                    wrapperDead = true;
+                    dmdFrameSeen = true;
                     pastWrappers = true;
                     continue;
                 }
@@ -634,11 +634,11 @@ namespace RadialHub
             // becoming an empty name.
             if (control.StartsWith("#(") && control.EndsWith(")") && control.Length > 3) control = control.Substring(2, control.Length - 3);
             if (control.Length == 1 && char.IsDigit(control[0])) control = "Digit" + control;   // binding paths spell digit 1 as "1", Key names it "Digit1"
-            Key input;
+            Key parsedKey;
             // Example: "<Keyboard>/space" parses case-insensitively to Key.Space, which TryKeyCode
             // turns into KeyCode.Space; a name that no Key matches adds nothing.
-            if (control.Length > 0 && Enum.TryParse(control, true, out input) && input != Key.None
-                && TryKeyCode(input, out key) && !keys.Contains(key)) keys.Add(key);
+            if (control.Length > 0 && Enum.TryParse(control, true, out parsedKey) && parsedKey != Key.None
+                && TryKeyCode(parsedKey, out key) && !keys.Contains(key)) keys.Add(key);
         }
 
         // Every keyboard KeyCode that an action's bindings can make it fire.
@@ -754,7 +754,7 @@ namespace RadialHub
                 // DeclaredOnly names only classes that declare OnGUI themselves, not ones that
                 // inherit it.
                 foreach (Type type in types)
-                    if (type != null && type.GetMethod("OnGUI", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly) != null)
+                    if (type != null && type.GetMethod("OnGUI", AnyMember | BindingFlags.DeclaredOnly) != null)
                         guiClasses.Add(type.Name);
 
                 // LogUnique keeps this to one line per mod while the text stays the same, though
@@ -780,8 +780,8 @@ namespace RadialHub
             keyToCode = new Dictionary<Key, KeyCode>();
             // null when the game has no TryKeyCodeToKey(KeyCode, out Key); every KeyCode then goes
             // by name.
-            MethodInfo minus = null;
-            try { minus = AccessTools.Method(typeof(ZInput), "TryKeyCodeToKey", new Type[] { typeof(KeyCode), typeof(Key).MakeByRefType() }); }
+            MethodInfo toKey = null;
+            try { toKey = AccessTools.Method(typeof(ZInput), "TryKeyCodeToKey", new Type[] { typeof(KeyCode), typeof(Key).MakeByRefType() }); }
             catch (Exception) { }
             foreach (KeyCode code in (KeyCode[]) Enum.GetValues(typeof(KeyCode)))
             {
@@ -790,14 +790,14 @@ namespace RadialHub
                 Key key = Key.None;
                 try
                 {
-                    if (minus != null)
+                    if (toKey != null)
                     {
                         // The out parameter comes back through the array: args[1] holds the Key
                         // after Invoke.
                         object[] args = new object[] { code, Key.None };
                         // A false result leaves key as None, which sends the code to the name
                         // fallback.
-                        if ((bool) minus.Invoke(null, args)) key = (Key) args[1];
+                        if ((bool) toKey.Invoke(null, args)) key = (Key) args[1];
                     }
                 }
                 catch (Exception) { }

@@ -144,7 +144,7 @@ namespace RadialHub
         /// </summary>
         private static UnityEngine.Object descSelected;
         private static float descTime;
-        private static bool descWant;
+        private static bool descFound;
         private static string descTitle, descBody;
 
         /// <summary>
@@ -376,8 +376,8 @@ namespace RadialHub
                     // set. In that case null is written instead of a dead object. Example: if the
                     // element kept in prevLastUsed was destroyed during the session, LastUsed is
                     // cleared.
-                    var a = prevLastUsed as UnityEngine.Object;
-                    SetProp(radial, "LastUsed", prevLastUsed != null && a == null ? null : prevLastUsed);
+                    var prevLastUsedObject = prevLastUsed as UnityEngine.Object;
+                    SetProp(radial, "LastUsed", prevLastUsed != null && prevLastUsedObject == null ? null : prevLastUsed);
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("Native wheel cleanup: " + e.Message); }
@@ -638,42 +638,41 @@ namespace RadialHub
         public static void BuildInto(object r, object config)
         {
             object data = GetData();
-            object elementObj = Traverse.Create(data).Field("EmoteElement").GetValue();
-            Component el = elementObj as Component;
+            Component template = Traverse.Create(data).Field("EmoteElement").GetValue() as Component;
             // The game's emote element is the template for every ordinary tile. Without it nothing
             // can be built.
-            if (el == null) throw new InvalidOperationException("RadialData.SO.EmoteElement not found");
+            if (template == null) throw new InvalidOperationException("RadialData.SO.EmoteElement not found");
 
             // These lookups are rebuilt on every build, because entering a group rebuilds the
             // wheel with other tiles.
             elementEntries.Clear();
             editTiles.Clear();
             hotbarTiles.Clear();
-            List<Entry> src = null;
+            List<Entry> entries = null;
             // A config counts as a group only if it is one of the clones MakeGroup registered. Any
             // other config, or none, shows the wheel's top level.
-            bool inGroup = config != null && groups.TryGetValue(config, out src);
-            if (!inGroup || src == null)
+            bool inGroup = config != null && groups.TryGetValue(config, out entries);
+            if (!inGroup || entries == null)
             {
                 inGroup = false;
-                src = CurrentWheel().entries;
+                entries = CurrentWheel().entries;
             }
 
             // The parent config given to groups built on this page. It is the entered group's
             // clone, or the game's main group at the top level.
-            object cycle = config == null ? Traverse.Create(data).Field("MainGroupConfig").GetValue() : config;
+            object parentConfig = config == null ? Traverse.Create(data).Field("MainGroupConfig").GetValue() : config;
 
             // The editor tile and the last used tile appear only at the top level, never inside a
             // group.
-            int extra = inGroup || !Plugin.ShowEditorTile.Value ? 0 : 1;
-            bool single = inGroup || CurrentWheel().groupStyle;
+            int editSlot = inGroup || !Plugin.ShowEditorTile.Value ? 0 : 1;
+            bool tilePerEntry = inGroup || CurrentWheel().groupStyle;
             Wheel cur = CurrentWheel();
             bool lastUsedTile = !inGroup && cur != null && (cur.isMain ? Plugin.ShowLastUsedTile != null && Plugin.ShowLastUsedTile.Value : cur.showLastUsed);
-            int need = src.Count + extra + (lastUsedTile ? 1 : 0);
+            int need = entries.Count + editSlot + (lastUsedTile ? 1 : 0);
             // Example: five entries, editor and last used tiles on, Slots at 8 and no group style
             // give need 7 and n 8. Slot 0 is the edit tile, slots 1 to 5 hold the entries, slot 6
             // is blank, and slot 7 is last used. With group style, n is 7.
-            int n = single ? Mathf.Max(1, need) : Mathf.Max(Plugin.Slots.Value, need);
+            int n = tilePerEntry ? Mathf.Max(1, need) : Mathf.Max(Plugin.Slots.Value, need);
 
             // The game's ConstructRadial takes a list of its own element type. That type is only
             // known through reflection, so the generic list is made at runtime.
@@ -681,9 +680,9 @@ namespace RadialHub
                 typeof(List<>).MakeGenericType(ElementType));
             for (int i = 0; i < n; i++)
             {
-                if (i < extra)
+                if (i < editSlot)
                 {
-                    var newTile = MakeEditTile(el);
+                    var newTile = MakeEditTile(template);
                     ApplyTint(newTile);
                     list.Add(newTile);
                     continue;
@@ -692,25 +691,25 @@ namespace RadialHub
                 // place.
                 if (lastUsedTile && i == n - 1)
                 {
-                    var tile = MakeLastUsedTile(el);
+                    var tile = MakeLastUsedTile(template);
                     ApplyTint(tile);
                     list.Add(tile);
                     continue;
                 }
-                int k = i - extra;
+                int k = i - editSlot;
                 // Slots after the last entry get null and become blank tiles.
-                Entry e = k < src.Count ? src[k] : null;
+                Entry e = k < entries.Count ? entries[k] : null;
 
                 Component item = null;
                 if (e != null && e.IsGroup())
                 {
-                    item = MakeGroup(e, cycle, r);
+                    item = MakeGroup(e, parentConfig, r);
                 }
                 // A group whose element could not be made falls back to a plain tile with no
                 // entry. It shows blank and does nothing.
                 if (item == null)
                 {
-                    item = UnityEngine.Object.Instantiate(el);
+                    item = UnityEngine.Object.Instantiate(template);
                     Setup(item, e != null && e.IsGroup() ? null : e);
                 }
                 ApplyTint(item);
@@ -720,7 +719,7 @@ namespace RadialHub
             // Repeat the one call the game makes when the radial first comes up.
             AccessTools.Method(RadialType, "ConstructRadial").Invoke(r, new object[] { list });
             built = true;
-            Plugin.Verbose("Native wheel: built " + src.Count + " entries (" + n
+            Plugin.Verbose("Native wheel: built " + entries.Count + " entries (" + n
                 + (inGroup ? " tiles + back tile, inside a group)" : " slots)"));
         }
 
@@ -820,17 +819,17 @@ namespace RadialHub
             Image img = t.Property("Icon").GetValue<Image>();
             if (img != null)
             {
-                Sprite blank = null;
+                Sprite sprite = null;
                 if (e != null)
                 {
                     // An entry whose icon cannot be loaded still gets the dot, so only empty slots
                     // show no image.
-                    blank = RadialMenu.Instance.LoadIcon(e.icon) ?? Dot();
+                    sprite = RadialMenu.Instance.LoadIcon(e.icon) ?? Dot();
                 }
-                img.sprite = blank;
+                img.sprite = sprite;
                 // An empty sprite still renders the element's default graphic, so
                 // a blank tile was a plain grey button. Hide the image instead.
-                img.gameObject.SetActive(blank != null);
+                img.gameObject.SetActive(sprite != null);
                 img.rectTransform.localScale = Vector3.one * Plugin.IconScale.Value;
             }
 
@@ -1052,7 +1051,7 @@ namespace RadialHub
             if (sel != null && ReferenceEquals(sel, descSelected)
                 && Time.unscaledTime - descTime < 0.5f)
             {
-                title = descTitle; body = descBody; return descWant;
+                title = descTitle; body = descBody; return descFound;
             }
 
             title = null; body = null;
@@ -1078,7 +1077,7 @@ namespace RadialHub
             // The result is cached even when nothing was found.
             descSelected = sel;
             descTime = Time.unscaledTime;
-            descWant = found;
+            descFound = found;
             descTitle = title;
             descBody = body;
             return found;
@@ -1290,7 +1289,7 @@ namespace RadialHub
 
         // ---- delayed key injection -----------------------------------------
 
-        private static float InteractionDelay() { return Plugin.SendDelaySeconds.Value; }
+        private static float SendDelay() { return Plugin.SendDelaySeconds.Value; }
 
         /// <summary>False when the player cannot act, e.g. while sleeping or
         /// looking at a dialogue.</summary>
@@ -1329,7 +1328,7 @@ namespace RadialHub
                 // Example: with SendDelaySeconds at 0.2, an early entry chosen at 10.0 waits until
                 // 10.2, whether the wheel is open or closed. Entries sent after the close have no
                 // time delay here, only the settle frames.
-                float wait = p.early ? InteractionDelay() : 0f;
+                float wait = p.early ? SendDelay() : 0f;
                 if (Time.unscaledTime - p.chosenAt < wait) { i++; continue; }
 
                 // The wheel has closed but the player cannot act. Hold the key until
