@@ -216,8 +216,8 @@ namespace RadialHub
             // 1.39 and byWidth 1900 / 1316 = 1.44, so fit is 1.39. want is 1, and the result is 1.
             // At 3840 × 2160, want is 2 and fit is 2.82, so the result is 2. At 1280 × 720, fit is
             // 0.92, which wins over want 1.
-            float byHeight = (Screen.height - 20) / 760f; // keep the window fully on screen
-            float byWidth = (Screen.width - 20) / 1316f;
+            float byHeight = (Screen.height - 20) / Ui.H; // keep the window fully on screen
+            float byWidth = (Screen.width - 20) / Ui.W;
             float fit = Mathf.Min(byHeight, byWidth);
             float want = Mathf.Max(1f, Screen.height / 1080f) * Plugin.EditorScale.Value; // bigger than the main UI by default
             // The result is never below 0.4, even on a screen too small for the window at that
@@ -277,7 +277,7 @@ namespace RadialHub
             // The window is centred in unscaled units. Example at 1920 × 1080 with scale 1: x =
             // (1920 - 1316) / 2 = 302, y = (1080 - 760) / 2 = 160.
             float w = Screen.width / s, h = Screen.height / s;
-            windowRect = new Rect((w - 1316f) / 2f, (h - 760f) / 2f, 1316f, 760f);
+            windowRect = new Rect((w - Ui.W) / 2f, (h - Ui.H) / 2f, Ui.W, Ui.H);
             IsOpen = true;
         }
 
@@ -1210,7 +1210,7 @@ namespace RadialHub
             return tex;
         }
 
-        static void SetText(GUIStyle style, Color color)
+        static void SetTextColor(GUIStyle style, Color color)
         {
             style.normal.textColor = color;
             style.hover.textColor = color;
@@ -1236,7 +1236,7 @@ namespace RadialHub
             style.onHover.background = onTex;
             style.onActive.background = onTex;
             style.onFocused.background = onTex;
-            SetText(style, text);
+            SetTextColor(style, text);
         }
 
         void BuildSkin()
@@ -1272,18 +1272,18 @@ namespace RadialHub
             // Top padding 36 leaves room for the 28-pixel title bar drawn by DrawHeader.
             skin.window.padding = new RectOffset(10, 10, 36, 10);
             Paint(skin.box, panel, panel, panel, panel, text, 0);
-            Paint(skin.button, button, buttonHover, selectedColor, selectedColor, buttonText, 2);
-            Paint(skin.textField, input, input, input, input, inputText, 5);
-            skin.textField.focused.background = Rounded(Color.Lerp(input, Color.white, 0.12f), 5);
-            SetText(skin.label, text);
+            Paint(skin.button, button, buttonHover, selectedColor, selectedColor, buttonText, Ui.ButtonRadius);
+            Paint(skin.textField, input, input, input, input, inputText, Ui.InputRadius);
+            skin.textField.focused.background = Rounded(Color.Lerp(input, Color.white, 0.12f), Ui.InputRadius);
+            SetTextColor(skin.label, text);
             Color thumb = Color.Lerp(button, accent, 0.5f);
             Paint(skin.verticalScrollbar, panel, panel, panel, panel, text, 0);
-            Paint(skin.verticalScrollbarThumb, thumb, accent, accent, accent, text, 5);
+            Paint(skin.verticalScrollbarThumb, thumb, accent, accent, accent, text, Ui.ThumbRadius);
             Paint(skin.horizontalScrollbar, panel, panel, panel, panel, text, 0);
-            Paint(skin.horizontalScrollbarThumb, thumb, accent, accent, accent, text, 5);
+            Paint(skin.horizontalScrollbarThumb, thumb, accent, accent, accent, text, Ui.ThumbRadius);
             skin.textField.clipping = TextClipping.Clip;
             skin.textField.wordWrap = false;
-            skin.verticalScrollbar.fixedWidth = 18f;
+            skin.verticalScrollbar.fixedWidth = Ui.ScrollbarW;
             skin.horizontalScrollbar.fixedHeight = 18f;
 
             int fontSize = Plugin.EditorFontSize.Value;
@@ -1292,23 +1292,23 @@ namespace RadialHub
 
             rowStyle = new GUIStyle(skin.button) { alignment = TextAnchor.MiddleLeft };
             rowSelStyle = new GUIStyle(rowStyle);
-            Paint(rowSelStyle, selectedColor, selectedHover, selectedColor, selectedColor, buttonText, 2);
+            Paint(rowSelStyle, selectedColor, selectedHover, selectedColor, selectedColor, buttonText, Ui.ButtonRadius);
             rowGroupStyle = new GUIStyle(rowStyle);
-            SetText(rowGroupStyle, accent);
+            SetTextColor(rowGroupStyle, accent);
             rowGroupSelStyle = new GUIStyle(rowSelStyle);
-            SetText(rowGroupSelStyle, Color.white);
+            SetTextColor(rowGroupSelStyle, Color.white);
             btnSelStyle = new GUIStyle(skin.button);
-            Paint(btnSelStyle, selectedColor, selectedHover, selectedColor, selectedColor, buttonText, 2);
+            Paint(btnSelStyle, selectedColor, selectedHover, selectedColor, selectedColor, buttonText, Ui.ButtonRadius);
             headingStyle = new GUIStyle(skin.label) { fontStyle = FontStyle.Bold };
-            SetText(headingStyle, accent);
+            SetTextColor(headingStyle, accent);
             titleStyle = new GUIStyle(skin.label) { fontStyle = FontStyle.Bold };
-            SetText(titleStyle, titleText);
+            SetTextColor(titleStyle, titleText);
             errorStyle = new GUIStyle(skin.label) { wordWrap = true };
-            SetText(errorStyle, error);
+            SetTextColor(errorStyle, error);
             wrapStyle = new GUIStyle(skin.label) { wordWrap = true };
             statusStyle = new GUIStyle(skin.label) { wordWrap = true, alignment = TextAnchor.UpperLeft };
             helpStyle = new GUIStyle(skin.button) { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold, padding = new RectOffset(0, 0, 0, 0) };
-            Paint(helpStyle, button, buttonHover, selectedColor, selectedColor, accent, 5);
+            Paint(helpStyle, button, buttonHover, selectedColor, selectedColor, accent, Ui.HelpRadius);
             tipBoxStyle = new GUIStyle(skin.box) { wordWrap = true, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(8, 8, 6, 6) };
             Color tipBack = Color.Lerp(panel, accent, 0.25f);
             Paint(tipBoxStyle, tipBack, tipBack, tipBack, tipBack, text, 3);
@@ -1322,7 +1322,7 @@ namespace RadialHub
                 clipping = TextClipping.Overflow,
                 padding = new RectOffset(Mathf.Max(3, skin.textField.padding.left), 0, 0, 0)
             };
-            SetText(inputTextStyle, inputText);
+            SetTextColor(inputTextStyle, inputText);
             selectionTex = Solid(new Color(accent.r, accent.g, accent.b, 0.45f));
             caretTex = Solid(inputText);
         }
@@ -1332,7 +1332,7 @@ namespace RadialHub
             // Drawn only in Repaint, so it takes no input and leaves room for GUI.DragWindow on
             // the same strip.
             if (Event.current.type != EventType.Repaint) return;
-            GUI.DrawTexture(new Rect(0f, 0f, width, 28f), titleBarTex);
+            GUI.DrawTexture(new Rect(0f, 0f, width, Ui.TitleH), titleBarTex);
             GUI.Label(new Rect(Ui.TitlePos.x, Ui.TitlePos.y - 1f, width - 24f, 22f), title, titleStyle);
         }
 
@@ -1407,7 +1407,7 @@ namespace RadialHub
             DrawDragLabel();
             DrawTooltip();
             // Called last so the buttons in the 28-pixel title strip get their clicks first.
-            GUI.DragWindow(new Rect(0f, 0f, 10000f, 28f));
+            GUI.DragWindow(new Rect(0f, 0f, 10000f, Ui.TitleH));
         }
 
         // Where a drag would drop on a row: a group's row takes the line inside on its middle, every
@@ -1849,7 +1849,7 @@ namespace RadialHub
             // The selected groups are left out, together with everything inside them, so no line
             // moves into itself.
             CollectTargetsMulti(tree.root, "", new HashSet<Entry>(items), targets);
-            float width = Ui.MovePanel.width - 18f;
+            float width = Ui.MovePanel.width - Ui.ScrollbarW;
             moveScroll = GUI.BeginScrollView(Ui.MovePanel, moveScroll, new Rect(0f, 0f, width, Mathf.Max(Ui.MovePanel.height, targets.Count * 30f)), false, true);
             if (targets.Count == 0)
                 GUI.Label(new Rect(0f, 0f, width, 40f), "There is no group to move these lines to.", wrapStyle);
@@ -1893,7 +1893,7 @@ namespace RadialHub
         {
             Event ev = Event.current;
             // 18 pixels are kept for the vertical scrollbar.
-            float width = view.width - 18f;
+            float width = view.width - Ui.ScrollbarW;
             if (ev.type == EventType.Repaint)
                 GUI.DrawTexture(new Rect(view.x, view.y, width, view.height), panelTex);
             if (t.scrollToSelected)
@@ -1901,10 +1901,10 @@ namespace RadialHub
                 int i = t.rows.FindIndex(r => r.entry == selected);
                 // Rows are 35 pixels from y 2, and the selected row is placed two rows below the
                 // top. Example: row 10 gives a scroll of 2 + 350 - 70 = 282.
-                if (i >= 0) t.scroll.y = Mathf.Max(0f, 2f + i * 35f - 70f);
+                if (i >= 0) t.scroll.y = Mathf.Max(0f, Ui.RowFirstY + i * Ui.RowStep - 70f);
                 t.scrollToSelected = false;
             }
-            float contentHeight = Mathf.Max(view.height, 2f + t.rows.Count * 35f + 4f);
+            float contentHeight = Mathf.Max(view.height, Ui.RowFirstY + t.rows.Count * Ui.RowStep + 4f);
             t.scroll = GUI.BeginScrollView(view, t.scroll, new Rect(0f, 0f, width, contentHeight), false, true);
             Row toDelete = null;
             for (int i = 0; i < t.rows.Count; i++)
@@ -1915,16 +1915,16 @@ namespace RadialHub
                 // A control id is requested for every row in every event, in the same order. That
                 // way the row that owns hotControl keeps its id from press to release.
                 int id = GUIUtility.GetControlID(FocusType.Passive);
-                float y = 2f + i * 35f;
-                float indent = row.depth * 28f;
-                float deleteX = width - 28f - 18f;
-                Rect rowRect = new Rect(0f, y, width, 35f);
-                Rect iconRect = new Rect(indent, y, 33f, 33f);
-                float labelX = indent + 33f + 4f;
-                Rect labelRect = new Rect(labelX, y, Mathf.Max(20f, deleteX - 6f - labelX), 33f);
-                Rect deleteRect = new Rect(deleteX, y, 28f, 33f);
+                float y = Ui.RowFirstY + i * Ui.RowStep;
+                float indent = row.depth * Ui.Indent;
+                float deleteX = width - Ui.RowDelW - Ui.RowRightGap;
+                Rect rowRect = new Rect(0f, y, width, Ui.RowStep);
+                Rect iconRect = new Rect(indent, y, Ui.RowH, Ui.RowH);
+                float labelX = indent + Ui.RowH + Ui.RowTextGap;
+                Rect labelRect = new Rect(labelX, y, Mathf.Max(20f, deleteX - Ui.RowDelBodyGap - labelX), Ui.RowH);
+                Rect deleteRect = new Rect(deleteX, y, Ui.RowDelW, Ui.RowH);
                 // The hit area stops before the delete button, so pressing x is not a row press.
-                Rect hitRect = new Rect(indent, y, labelRect.xMax - indent, 33f);
+                Rect hitRect = new Rect(indent, y, labelRect.xMax - indent, Ui.RowH);
                 if (GUI.enabled)
                 {
                     switch (ev.GetTypeForControl(id))
@@ -2039,8 +2039,8 @@ namespace RadialHub
                 else
                 {
                     // The areas leave out the 18-pixel scrollbar.
-                    Rect entriesArea = new Rect(Ui.ListView.x, Ui.ListView.y, Ui.ListView.width - 18f, Ui.ListView.height);
-                    Rect presetsArea = new Rect(Ui.PresetTree.x, Ui.PresetTree.y, Ui.PresetTree.width - 18f, Ui.PresetTree.height);
+                    Rect entriesArea = new Rect(Ui.ListView.x, Ui.ListView.y, Ui.ListView.width - Ui.ScrollbarW, Ui.ListView.height);
+                    Rect presetsArea = new Rect(Ui.PresetTree.x, Ui.PresetTree.y, Ui.PresetTree.width - Ui.ScrollbarW, Ui.PresetTree.height);
                     // Empty space means inside the list area but over no row.
                     if (listView == 0 && !entriesTree.overAnyRow && entriesArea.Contains(mouse))
                         DropOnEmptyArea(dragEntry, source, entriesTree);
@@ -2085,7 +2085,7 @@ namespace RadialHub
                 string text = !string.IsNullOrWhiteSpace(entrySearch)
                     ? "No entry matches the search."
                     : "This wheel has no entries yet. Press '+ Add shortcut' or '+ Add group', or drag a preset here.";
-                GUI.Label(new Rect(Ui.ListView.x + 8f, Ui.ListView.y + 8f, Ui.ListView.width - 18f - 16f, 120f), text, wrapStyle);
+                GUI.Label(new Rect(Ui.ListView.x + 8f, Ui.ListView.y + 8f, Ui.ListView.width - Ui.ScrollbarW - 16f, 120f), text, wrapStyle);
             }
         }
 
@@ -2105,7 +2105,7 @@ namespace RadialHub
         void DrawWheelList(Rect view)
         {
             Event ev = Event.current;
-            float width = view.width - 18f;
+            float width = view.width - Ui.ScrollbarW;
             Vector2 mouse = ev.mousePosition;
             bool overView = view.Contains(mouse);
             if (ev.type == EventType.Repaint)
@@ -2116,14 +2116,14 @@ namespace RadialHub
             if (scrollToWheel)
             {
                 int i = shown.IndexOf(currentWheel);
-                if (i >= 0) wheelScroll.y = Mathf.Max(0f, 2f + i * 35f - 70f);
+                if (i >= 0) wheelScroll.y = Mathf.Max(0f, Ui.RowFirstY + i * Ui.RowStep - 70f);
                 scrollToWheel = false;
             }
-            float contentHeight = Mathf.Max(view.height, 2f + shown.Count * 35f + 4f);
+            float contentHeight = Mathf.Max(view.height, Ui.RowFirstY + shown.Count * Ui.RowStep + 4f);
             wheelScroll = GUI.BeginScrollView(view, wheelScroll, new Rect(0f, 0f, width, contentHeight), false, true);
             int insertAt = -1;
             if (wheelDragging && overView)
-                insertAt = Mathf.Clamp(Mathf.RoundToInt((ev.mousePosition.y - 2f) / 35f), 1, wheels.Count);
+                insertAt = Mathf.Clamp(Mathf.RoundToInt((ev.mousePosition.y - Ui.RowFirstY) / Ui.RowStep), 1, wheels.Count);
             bool presetDrag = dragging && dragSource != null && dragSource.tree != null && dragSource.tree.isPresets;
             EditWheel clicked = null;
             EditWheel toDelete = null;
@@ -2133,14 +2133,14 @@ namespace RadialHub
             {
                 EditWheel w = shown[i];
                 int id = GUIUtility.GetControlID(FocusType.Passive);
-                float y = 2f + i * 35f;
-                float deleteX = width - 28f - 18f;
-                Rect rowRect = new Rect(0f, y, width, 35f);
-                Rect iconRect = new Rect(0f, y, 33f, 33f);
+                float y = Ui.RowFirstY + i * Ui.RowStep;
+                float deleteX = width - Ui.RowDelW - Ui.RowRightGap;
+                Rect rowRect = new Rect(0f, y, width, Ui.RowStep);
+                Rect iconRect = new Rect(0f, y, Ui.RowH, Ui.RowH);
                 float labelX = 37f;
-                Rect labelRect = new Rect(labelX, y, Mathf.Max(20f, deleteX - 6f - labelX), 33f);
-                Rect deleteRect = new Rect(deleteX, y, 28f, 33f);
-                Rect hitRect = new Rect(0f, y, labelRect.xMax, 33f);
+                Rect labelRect = new Rect(labelX, y, Mathf.Max(20f, deleteX - Ui.RowDelBodyGap - labelX), Ui.RowH);
+                Rect deleteRect = new Rect(deleteX, y, Ui.RowDelW, Ui.RowH);
+                Rect hitRect = new Rect(0f, y, labelRect.xMax, Ui.RowH);
                 // insertAt counts positions in the full list, so dragging is off while the search
                 // filters it. The main wheel is never dragged.
                 bool movable = !filtered && !w.data.isMain;
@@ -2212,7 +2212,7 @@ namespace RadialHub
                 if (!w.data.isMain && GUI.Button(deleteRect, pendingDeleteWheel == w ? "?" : "x")) toDelete = w;
             }
             if (ev.type == EventType.Repaint && wheelDragging && insertAt >= 1)
-                GUI.DrawTexture(new Rect(0f, 2f + insertAt * 35f - 2f, width, 3f), accentTex);
+                GUI.DrawTexture(new Rect(0f, Ui.RowFirstY + insertAt * Ui.RowStep - 2f, width, 3f), accentTex);
             GUI.EndScrollView();
             if ((wheelDragging || presetDrag) && ev.type == EventType.MouseDrag && view.Contains(mouse))
             {
@@ -2225,7 +2225,7 @@ namespace RadialHub
             if (clicked != null) SelectWheel(clicked);
             if (toDelete != null) DeleteWheel(toDelete);
             if (shown.Count == 0)
-                GUI.Label(new Rect(view.x + 8f, view.y + 8f, view.width - 18f - 16f, 60f), "No wheel matches the search.", wrapStyle);
+                GUI.Label(new Rect(view.x + 8f, view.y + 8f, view.width - Ui.ScrollbarW - 16f, 60f), "No wheel matches the search.", wrapStyle);
         }
 
         // The main wheel stays first, so a wheel is never moved before index 1.
@@ -2285,7 +2285,7 @@ namespace RadialHub
                     : presetView == 2 ? "No presets for the mods you have installed."
                     : !string.IsNullOrWhiteSpace(presetSearch) ? "No preset matches the search."
                     : "No presets yet. Put preset files in resources\\presets (next to RadialHub.dll), press '+ New preset', or drag a group from the Entries list onto this list.";
-                GUI.Label(new Rect(Ui.PresetTree.x + 8f, Ui.PresetTree.y + 8f, Ui.PresetTree.width - 18f - 16f, 120f), text, wrapStyle);
+                GUI.Label(new Rect(Ui.PresetTree.x + 8f, Ui.PresetTree.y + 8f, Ui.PresetTree.width - Ui.ScrollbarW - 16f, 120f), text, wrapStyle);
             }
             // A group dragged from the entries onto the presets list becomes a new preset.
             if (ev.type == EventType.Repaint && dragging && dragEntry != null && dragEntry.IsGroup() && dragSource != null && dragSource.tree != presetsTree
@@ -2567,7 +2567,7 @@ namespace RadialHub
                 ApplyLink(linkEntry, pickedShortcut);
                 linkOpen = false;
             }
-            GUI.DragWindow(new Rect(0f, 0f, 10000f, 28f));
+            GUI.DragWindow(new Rect(0f, 0f, 10000f, Ui.TitleH));
         }
 
         float CursorX(string text, int index)
@@ -2761,7 +2761,7 @@ namespace RadialHub
             }
             if (selected == null)
             {
-                GUI.Label(new Rect(Ui.FormHeading.x, Ui.FormHeading.y, 476f, 60f), "Select an entry or a preset in a list, or add a new shortcut or group with the buttons at the bottom.", wrapStyle);
+                GUI.Label(new Rect(Ui.FormHeading.x, Ui.FormHeading.y, Ui.FormHeading.width, 60f), "Select an entry or a preset in a list, or add a new shortcut or group with the buttons at the bottom.", wrapStyle);
                 return;
             }
             Entry e = selected;
@@ -2990,7 +2990,7 @@ namespace RadialHub
             // Top level is offered only for wheel entries that are not already there.
             if (!t.isPresets && row.parent != t.root) targets.Add(new Target { title = "Top level", list = t.root });
             CollectTargets(t.root, "", moving, row.parent, targets);
-            float width = Ui.MovePanel.width - 18f;
+            float width = Ui.MovePanel.width - Ui.ScrollbarW;
             moveScroll = GUI.BeginScrollView(Ui.MovePanel, moveScroll, new Rect(0f, 0f, width, Mathf.Max(Ui.MovePanel.height, targets.Count * 30f)), false, true);
             if (targets.Count == 0)
                 GUI.Label(new Rect(0f, 0f, width, 40f), "There is no other group to move this entry to.", wrapStyle);
@@ -3225,7 +3225,7 @@ namespace RadialHub
             pickerOpen = true;
             // The picker opens on the first tab that has icons, with the game items as the last
             // resort.
-            pickerTab = folderIcons.Count > 0 ? 0 : imageIcons.Count > 0 ? 1 : 2;
+            pickerTab = folderIcons.Count > 0 ? 0 : presetIcons.Count > 0 ? 1 : 2;
             pickerSearch = "";
             // These values force RebuildPickerItems on the next Layout.
             lastSearch = null;
@@ -3263,7 +3263,7 @@ namespace RadialHub
 
         void RefreshFolderIcons()
         {
-            imageIcons = ListImages(Presets.IconsDir);
+            presetIcons = ListImages(Presets.IconsDir);
             folderIcons = new List<string>();
             try
             {
@@ -3298,7 +3298,7 @@ namespace RadialHub
             }
             else if (pickerTab == 1)
             {
-                foreach (string file in imageIcons)
+                foreach (string file in presetIcons)
                     if (q.Length == 0 || file.ToLowerInvariant().Contains(q))
                         pickerItems.Add(new PickerItem { id = "res:" + file, label = file + "  (preset icon)" });
             }
@@ -3319,7 +3319,7 @@ namespace RadialHub
             GUILayout.BeginHorizontal();
             pickerTab = GUILayout.Toolbar(pickerTab, new string[]
             {
-                "My icons (" + folderIcons.Count + ")", "Preset icons (" + imageIcons.Count + ")", "Game item icons"
+                "My icons (" + folderIcons.Count + ")", "Preset icons (" + presetIcons.Count + ")", "Game item icons"
             }, GUILayout.Width(510f));
             GUILayout.Space(10f);
             GUILayout.Label("Search:", GUILayout.Width(60f));
@@ -3390,7 +3390,7 @@ namespace RadialHub
                 }
                 pickerOpen = false;
             }
-            GUI.DragWindow(new Rect(0f, 0f, 10000f, 28f));
+            GUI.DragWindow(new Rect(0f, 0f, 10000f, Ui.TitleH));
         }
 
         class PickerItem { public string id; public string label; public Sprite sprite; }
@@ -3409,7 +3409,7 @@ namespace RadialHub
         readonly List<string> deletedWheelFiles = new List<string>(); // files of wheels removed since the last load
         int lastTab = -1;
         List<string> folderIcons = new List<string>();
-        List<string> imageIcons = new List<string>();
+        List<string> presetIcons = new List<string>();
         readonly List<PickerItem> pickerItems = new List<PickerItem>();
         List<Preset> presets = new List<Preset>(); // presets the presets tab shows (your own plus built-ins), read-only ones included
         string presetSearch = "";            // search box of the presets tab
