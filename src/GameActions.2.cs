@@ -392,13 +392,13 @@ namespace RadialHub
 			if (e.link == null) return "";
 			// The fallback text is part of the key, so editing a piece's keys misses the old cache
 			// entry and is shown at once.
-			var key = e.link.mod + "|" + e.link.section + "|" + e.link.key + "|" + e.keys;
+			var cacheKey = e.link.mod + "|" + e.link.section + "|" + e.link.key + "|" + e.keys;
 			float now = Time.unscaledTime;
 			Cached c;
 			// Cached text is reused for one second of unscaled time, which also advances when the
 			// game's time scale is zero, so the plugin configs are scanned at most about once a
 			// second per link.
-			if (cache.TryGetValue(key, out c) && now - c.time < 1f) return c.text;
+			if (cache.TryGetValue(cacheKey, out c) && now - c.time < 1f) return c.text;
 			List<KeyCode> keys;
 			string modName;
 			string value;
@@ -406,7 +406,7 @@ namespace RadialHub
 				value = keys.Count == 0 ? "not set" : Join(keys) + (HasMouse(keys) ? " - mouse, not supported" : "");
 			else
 				value = string.IsNullOrWhiteSpace(e.keys) ? "link not found" : e.keys + " - link not found";
-			cache[key] = new Cached { text = value, time = now };
+			cache[cacheKey] = new Cached { text = value, time = now };
 			return value;
 		}
 

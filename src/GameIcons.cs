@@ -108,14 +108,14 @@ namespace RadialHub
                 object slot = FindExtraSlot(slotId);
                 if (slot == null) return null;
                 Type t = slot.GetType();
-                System.Reflection.PropertyInfo active = t.GetProperty("IsActive");
+                System.Reflection.PropertyInfo isActiveProp = t.GetProperty("IsActive");
                 // If the slot object exposes IsActive and it is false, the slot counts as empty; a
                 // slot type without IsActive counts as active.
-                if (active != null && !(bool)active.GetValue(slot, null)) return null;
-                System.Reflection.PropertyInfo item = t.GetProperty("Item");
+                if (isActiveProp != null && !(bool)isActiveProp.GetValue(slot, null)) return null;
+                System.Reflection.PropertyInfo itemProp = t.GetProperty("Item");
                 // The Item value is cast with as, so a missing property or a value of another type
                 // yields null.
-                return item == null ? null : item.GetValue(slot, null) as ItemDrop.ItemData;
+                return itemProp == null ? null : itemProp.GetValue(slot, null) as ItemDrop.ItemData;
             }
             catch (Exception) { return null; }
         }

@@ -34,7 +34,7 @@ namespace RadialHub
         /// Keys tapped in the previous BeginFrame; the next BeginFrame reports them Up and removes
         /// them from Held.
         /// </summary>
-        private static readonly List<UnityEngine.KeyCode> release = new List<KeyCode>();
+        private static readonly List<KeyCode> release = new List<KeyCode>();
         private static readonly List<KeyValuePair<KeyCode, string>> holdStart = new List<KeyValuePair<KeyCode, string>>();
         private static readonly List<KeyCode> holdEnd = new List<KeyCode>();
         // Keys held through HoldStart until HoldEnd.

@@ -85,7 +85,7 @@ namespace RadialHub
         {
             // Uses the folder of the plugin assembly. If the location is empty or cannot be read,
             // it falls back to the BepInEx plugin folder.
-            get { try { var a = typeof(Plugin).Assembly.Location; if (!string.IsNullOrEmpty(a)) { return Path.GetDirectoryName(a); } } catch (Exception) { } return BepInEx.Paths.PluginPath; }
+            get { try { var location = typeof(Plugin).Assembly.Location; if (!string.IsNullOrEmpty(location)) { return Path.GetDirectoryName(location); } } catch (Exception) { } return BepInEx.Paths.PluginPath; }
         }
         public static string ResourcesDir { get { return Path.Combine(PluginDir, "resources"); } }
         public static string IconsDir { get { return Path.Combine(ResourcesDir, "icons"); } }
@@ -150,8 +150,8 @@ namespace RadialHub
                 }
                 // Generated only when the ExtraSlots plugin is loaded, because its entries link to
                 // that plugin's config.
-                if (!taken.Contains("ExtraSlots") && Chainloader.PluginInfos.ContainsKey("shudnal.ExtraSlots")) {
-                    var ex = new Preset { name = "ExtraSlots", mod = "shudnal.ExtraSlots", bundled = true };
+                if (!taken.Contains("ExtraSlots") && Chainloader.PluginInfos.ContainsKey(GameIcons.ExtraSlotsMod)) {
+                    var ex = new Preset { name = "ExtraSlots", mod = GameIcons.ExtraSlotsMod, bundled = true };
                     // Each row holds the label, the icon suffix, the config key name in the
                     // Hotkeys section, and the default key text, in that order.
                     var names = new[] {
@@ -159,7 +159,7 @@ namespace RadialHub
                         new[] { "Ammo 1", "Ammo1", "Ammo 1", "LeftAlt + 1" }, new[] { "Ammo 2", "Ammo2", "Ammo 2", "LeftAlt + 2" }, new[] { "Ammo 3", "Ammo3", "Ammo 3", "LeftAlt + 3" },
                         new[] { "Quickslot 1", "Quick1", "Quickslot 1", "LeftAlt + Z" }, new[] { "Quickslot 2", "Quick2", "Quickslot 2", "LeftAlt + X" }, new[] { "Quickslot 3", "Quick3", "Quickslot 3", "LeftAlt + C" }
                     };
-                    foreach (var n in names) { ex.entries.Add(new Entry { label = n[0], icon = "extraslot:" + n[1], keys = n[3], link = new EntryLink { mod = "shudnal.ExtraSlots", section = "Hotkeys", key = n[2] } }); }
+                    foreach (var n in names) { ex.entries.Add(new Entry { label = n[0], icon = "extraslot:" + n[1], keys = n[3], link = new EntryLink { mod = GameIcons.ExtraSlotsMod, section = "Hotkeys", key = n[2] } }); }
                     WriteBundled(ex); taken.Add("ExtraSlots"); into.Add(ex);
                 }
                 // Skipped when no emote names are returned, so no empty Emotes preset is written.

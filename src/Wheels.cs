@@ -81,7 +81,7 @@ namespace RadialHub
             get
             {
                 if (isMain) return Plugin.OpenKey != null ? Plugin.OpenKey.Value.MainKey : KeyCode.None;
-                List<KeyCode> keys = ParsedKey();
+                List<KeyCode> keys = ParsedOpenKey();
                 return keys.Count > 0 ? keys[keys.Count - 1] : KeyCode.None;
             }
         }
@@ -92,12 +92,12 @@ namespace RadialHub
             get
             {
                 if (isMain) return Plugin.OpenKey != null ? Plugin.OpenKey.Value.Modifiers : new KeyCode[0];
-                List<KeyCode> keys = ParsedKey();
+                List<KeyCode> keys = ParsedOpenKey();
                 return keys.Take(Math.Max(0, keys.Count - 1)).ToList();
             }
         }
 
-        List<KeyCode> ParsedKey()
+        List<KeyCode> ParsedOpenKey()
         {
             List<KeyCode> keys;
             string error;
